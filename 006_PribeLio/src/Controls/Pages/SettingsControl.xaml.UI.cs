@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace PribeLio.Controls.Pages
+{
+    public partial class SettingsControl
+    {
+        #region Methods
+
+        #endregion
+    }
+}

@@ -1,0 +1,14 @@
+namespace PribeLio.Resources.Icons
+{
+    public partial class Attach
+    {
+        /// <summary>
+        /// Loads the icon defined in XAML; the icon has no logic of its own.
+        /// </summary>
+        public Attach()
+        {
+            InitializeComponent();
+        }
+
+    }
+}
