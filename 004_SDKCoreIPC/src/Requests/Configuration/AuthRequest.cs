@@ -1,4 +1,3 @@
-using SDK.Core.Abstract.Messages;
 using SDK.Core.DomainInfo;
 using SDK.Core.Token;
 

@@ -1,4 +1,3 @@
-using SDK.Core.Abstract.Messages;
 using System;
 
 namespace SDK.Core.IPC.Requests.Configuration;

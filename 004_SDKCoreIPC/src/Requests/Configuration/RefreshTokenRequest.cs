@@ -1,5 +1,3 @@
-using SDK.Core.Abstract.Messages;
-
 namespace SDK.Core.IPC.Requests.Configuration;
 
 public record RefreshTokenRequest : Message

@@ -1,4 +1,3 @@
-using SDK.Core.Abstract.Messages;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

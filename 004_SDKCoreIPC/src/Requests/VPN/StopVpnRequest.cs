@@ -1,5 +1,3 @@
-using SDK.Core.Abstract.Messages;
-
 namespace SDK.Core.IPC.Requests.VPN;
 
 public sealed record StopVpnRequest : Message

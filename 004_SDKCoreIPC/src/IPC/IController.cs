@@ -1,0 +1,6 @@
+namespace SDK.Core.IPC;
+
+public interface IController
+{
+    ITopLevelMessage CreateMessage();
+}

@@ -1,0 +1,7 @@
+namespace SDK.Core.IPC;
+
+public enum ResponseResult
+{
+    SUCCESS = 0,
+    FAILURE
+}

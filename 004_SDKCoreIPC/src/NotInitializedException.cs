@@ -1,0 +1,15 @@
+namespace SDK.Core;
+
+/// <summary>
+/// Thrown when an object is used before it was initialized.
+/// </summary>
+public class NotInitializedException : Exception
+{
+    public NotInitializedException()
+    {
+    }
+
+    public NotInitializedException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SDK.Core.IPC.Responses;
+
+/// <summary>
+/// An answer without content.
+/// </summary>
+public record EmptyResponse : Message
+{
+}
