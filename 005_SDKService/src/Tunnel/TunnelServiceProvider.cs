@@ -50,7 +50,7 @@ internal sealed class TunnelServiceProvider
 
     internal async Task<ConnectResponse> ConnectAsync(Func<ConnectParameters> parameters)
     {
-        return await this.tunnel.ConnectAsync(parameters).ConfigureAwait(false);
+        return await this.tunnel.ConnectAsync(parameters()).ConfigureAwait(false);
     }
 
     internal DisconnectResponse Disconnect(Func<DisconnectParameters> parameters)
@@ -68,7 +68,7 @@ internal sealed class TunnelServiceProvider
 
     internal async Task<DisconnectResponse> DisconnectAsync(Func<DisconnectParameters> parameters)
     {
-        return await this.tunnel.DisconnectAsync(parameters).ConfigureAwait(false);
+        return await this.tunnel.DisconnectAsync(parameters()).ConfigureAwait(false);
     }
 
     internal PingResponse Ping(Func<PingParameters> parameters)
@@ -86,6 +86,6 @@ internal sealed class TunnelServiceProvider
 
     internal async Task<PingResponse> PingAsync(Func<PingParameters> parameters)
     {
-        return await this.tunnel.PingAsync(parameters).ConfigureAwait(false);
+        return await this.tunnel.PingAsync(parameters()).ConfigureAwait(false);
     }
 }

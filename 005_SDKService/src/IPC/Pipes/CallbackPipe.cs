@@ -162,7 +162,7 @@ internal sealed class CallbackPipe : WeirdPipe, IDisposable
                                 }
 
                                 // Response to handshake
-                                await this.pipeMessenger.Write(new RootEvent(nameof(Handshake), new EmptyResponse { Id = message.Handshake.Id })).ConfigureAwait(false);
+                                await this.pipeMessenger.Write(new RootEvent("Handshake", new EmptyResponse { Id = message.Handshake.Id })).ConfigureAwait(false);
 
                                 // Handshake to check for the client is still alive
                                 while (this.pipe.IsConnected && !token.IsCancellationRequested)
@@ -222,7 +222,7 @@ internal sealed class CallbackPipe : WeirdPipe, IDisposable
                                                 if (!result)
                                                 {
                                                     var handshake = new EmptyResponse();
-                                                    await this.pipeMessenger.Write(new RootEvent(nameof(Handshake), handshake)).ConfigureAwait(false);
+                                                    await this.pipeMessenger.Write(new RootEvent("Handshake", handshake)).ConfigureAwait(false);
                                                     message = await this.pipeMessenger.Read<EventRequest>().ConfigureAwait(false);
                                                     if (message.Handshake == null || message.Handshake.Id != handshake.Id)
                                                     {

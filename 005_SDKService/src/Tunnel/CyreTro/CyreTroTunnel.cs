@@ -44,7 +44,7 @@ internal sealed class CyreTroTunnel : ITunnel
     /// </summary>
     private bool disconnectedDoubleCheck;
     /// <summary>
-    /// Once true, SetState ignores every later change, so the state after a forced stop stays IDLE.
+    /// Once true, SetState ignores every later change, so the state after a forced stop stays Disconnected.
     /// </summary>
     private bool forceStop;
     private ConnectionState state;
@@ -128,7 +128,7 @@ internal sealed class CyreTroTunnel : ITunnel
             DefaultResponse? connectResult = null;
             foreach (var tmp in request.NodeAddresses)
             {
-                SetState(ConnectionState.CONNECTING);
+                SetState(ConnectionState.Connecting);
                 var uri = new Uri(tmp);
                 // Only the host of each node address is kept; scheme, port and path are replaced
                 // by the fixed wss endpoint.
@@ -143,22 +143,22 @@ internal sealed class CyreTroTunnel : ITunnel
                 if (connectResult.IsSuccsessful)
                 {
                     // The timer feeds helper states into EventReceived, which moves the proxy
-                    // state to CONNECTED or IDLE and ends the wait below.
+                    // state to Connected or Disconnected and ends the wait below.
                     stateTimer.Start();
 
                     // There is no timeout here; the wait ends only when a helper state or a stop
-                    // sets the proxy to CONNECTED or IDLE.
-                    while (tunnelNotificationProxy.ConnectionState is not (ConnectionState.CONNECTED or ConnectionState.IDLE))
+                    // sets the proxy to Connected or Disconnected.
+                    while (tunnelNotificationProxy.ConnectionState is not (ConnectionState.Connected or ConnectionState.Disconnected))
                     {
                         await Task.Delay(100).ConfigureAwait(false);
                     }
 
-                    if (tunnelNotificationProxy.ConnectionState == ConnectionState.CONNECTED)
+                    if (tunnelNotificationProxy.ConnectionState == ConnectionState.Connected)
                     {
                         return new VpnProcessLaunchResult(true, processId);
                     }
 
-                    // The node was accepted but the tunnel fell back to IDLE, so the next node is
+                    // The node was accepted but the tunnel fell back to Disconnected, so the next node is
                     // tried.
                     continue;
                 }
@@ -192,7 +192,7 @@ internal sealed class CyreTroTunnel : ITunnel
         catch (Exception e)
         {
             logger.LogCritical(e, "service.cyretro.startvpn.failed");
-            SetState(ConnectionState.IDLE);
+            SetState(ConnectionState.Disconnected);
             // Clearing the pipe makes later events, timer ticks and StopVpn calls return early.
             pipe = null;
             return new VpnProcessLaunchResult(false, 0);
@@ -204,9 +204,9 @@ internal sealed class CyreTroTunnel : ITunnel
         try
         {
             logger.LogInformation($"[{nameof(CyreTroTunnel)}.{nameof(StopVpn)}(force: {force})] is called.");
-            // Returns early when there is no session, the tunnel is already IDLE, or a normal stop
+            // Returns early when there is no session, the tunnel is already Disconnected, or a normal stop
             // is already running. A forced stop can still override a running normal stop.
-            if (pipe is null || state == ConnectionState.IDLE || !force && state == ConnectionState.DISCONNECTING)
+            if (pipe is null || state == ConnectionState.Disconnected || !force && state == ConnectionState.Disconnecting)
             {
                 logger.LogInformation($"[{nameof(CyreTroTunnel)}.{nameof(StopVpn)}(force: {force})] pipe is null. Exit.");
                 return;
@@ -214,12 +214,12 @@ internal sealed class CyreTroTunnel : ITunnel
 
             try
             {
-                if (state != ConnectionState.IDLE)
+                if (state != ConnectionState.Disconnected)
                 {
-                    SetState(ConnectionState.DISCONNECTING);
+                    SetState(ConnectionState.Disconnecting);
                 }
 
-                // Must be set before the forced branch's SetState(IDLE); once true, SetState drops
+                // Must be set before the forced branch's SetState(Disconnected); once true, SetState drops
                 // every later change, including that one.
                 forceStop = force;
                 DefaultResponse? stopResult = null;
@@ -230,15 +230,15 @@ internal sealed class CyreTroTunnel : ITunnel
                         service.Kill();
                         pipe = null;
                         stateTimer.Stop();
-                        SetState(ConnectionState.IDLE);
+                        SetState(ConnectionState.Disconnected);
 
                         return;
                     }
 
                     if (service.Status == ServiceControllerStatus.Running)
                     {
-                        // On success the state is left as DISCONNECTING here; the finally block at
-                        // the end moves it to IDLE.
+                        // On success the state is left as Disconnecting here; the finally block at
+                        // the end moves it to Disconnected.
                         stopResult = await pipe.DisconnectAsync().ConfigureAwait(false);
                         if (!stopResult.IsSuccsessful)
                         {
@@ -262,34 +262,34 @@ internal sealed class CyreTroTunnel : ITunnel
                             }
                             finally
                             {
-                                SetState(ConnectionState.IDLE);
+                                SetState(ConnectionState.Disconnected);
                             }
                         }
                     }
                     else
                     {
-                        SetState(ConnectionState.IDLE);
+                        SetState(ConnectionState.Disconnected);
                     }
                 }
                 catch (Exception e)
                 {
                     logger.LogError(e, "service.cyretro.stopvpn.failed");
                     service.Stop();
-                    SetState(ConnectionState.IDLE);
+                    SetState(ConnectionState.Disconnected);
                 }
             }
             catch (Exception e)
             {
                 logger.LogError(e, "service.cyretro.stopvpn.failed");
-                SetState(ConnectionState.IDLE);
+                SetState(ConnectionState.Disconnected);
             }
         }
         finally
         {
-            // Makes sure every path out of StopVpn, including the early returns, ends in IDLE.
-            if (state != ConnectionState.IDLE)
+            // Makes sure every path out of StopVpn, including the early returns, ends in Disconnected.
+            if (state != ConnectionState.Disconnected)
             {
-                SetState(ConnectionState.IDLE);
+                SetState(ConnectionState.Disconnected);
             }
         }
     }
@@ -326,7 +326,7 @@ internal sealed class CyreTroTunnel : ITunnel
                 // reported state.
                 if (oldState != CyreTroState.STATE_CONNECTED)
                 {
-                    SetState(ConnectionState.CONNECTING);
+                    SetState(ConnectionState.Connecting);
                 }
 
                 break;
@@ -335,7 +335,7 @@ internal sealed class CyreTroTunnel : ITunnel
                 // polls do nothing.
                 if (oldState == CyreTroState.STATE_CONNECTING)
                 {
-                    SetState(ConnectionState.CONNECTED);
+                    SetState(ConnectionState.Connected);
                 }
 
                 break;
@@ -346,7 +346,7 @@ internal sealed class CyreTroTunnel : ITunnel
                     StopVpn(false).GetAwaiter().GetResult();
                     pipe = null;
 
-                    SetState(ConnectionState.IDLE);
+                    SetState(ConnectionState.Disconnected);
                 }
 
                 break;
@@ -358,7 +358,7 @@ internal sealed class CyreTroTunnel : ITunnel
                 break;
             case CyreTroState.STATE_NOT_ALLOWED:
                 logger.LogCritical("service.cyretro.not_allowed");
-                tunnelNotificationProxy.SetStatus(StatusCode.AUTHORIZATION_REQUIRED);
+                tunnelNotificationProxy.SetStatus(StatusCode.TunnelError);
                 StopVpn(false).GetAwaiter().GetResult();
                 break;
             case CyreTroState.UNKNOWN:

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using SDK.Backend.Model.Response;
 using SDK.Core.Tunnel;
+using SDK.Service.Tunnel.Wireguard.Interop;
 
 namespace SDK.Service.Tunnel.WireGuard
 {
@@ -31,7 +32,7 @@ namespace SDK.Service.Tunnel.WireGuard
 
         private const string DefaultAllowedIPs = "0.0.0.0/1, 128.0.0.0/1";
 
-        internal string Build(WireGuardConnectionInfo connInfo, KeyGenerator keys, bool killswitch)
+        internal string Build(WireGuardConnectionInfo connInfo, Keypair keys, bool killswitch)
         {
             var serviceFolder = Path.GetDirectoryName(GetType().Assembly.Location);
             
@@ -48,7 +49,7 @@ namespace SDK.Service.Tunnel.WireGuard
             return configPath;
         }
 
-        private static string BuildConfig(WireGuardConnectionInfo request, KeyGenerator keys, bool killswitch)
+        private static string BuildConfig(WireGuardConnectionInfo request, Keypair keys, bool killswitch)
         {
             var dns = BuildCollection(request.DNS);
             var allowedIps = DefaultAllowedIPs;

@@ -6,6 +6,7 @@ using SDK.Core.IPC.Requests.VPN;
 using SDK.Core.Tunnel;
 using SDK.Service.Configuration;
 using SDK.Service.Interop;
+using Win32 = SDK.Service.Interop.Win32;
 using SDK.Service.Model;
 using SDK.Service.Tunnel.Wireguard.Interop;
 using System.Net;
@@ -15,7 +16,6 @@ using System.ServiceProcess;
 using SDK.Backend.Model.Response;
 using SDK.Backend.Parameters;
 using SDK.Backend.Responses;
-using SDK.Service.Monitors;
 
 namespace SDK.Service.Tunnel.WireGuard;
 
@@ -126,7 +126,7 @@ internal sealed class WireguardTunnel : ITunnel
 
                 // A new key pair for each node attempt. Only the public key goes to the backend;
                 // the full pair goes into the config.
-                var keys = KeyGenerator.Generate();
+                var keys = Keypair.Generate();
 
                 response = await tunnelService
                     .ConnectAsync(() => new ConnectParameters(
@@ -292,7 +292,7 @@ internal sealed class WireguardTunnel : ITunnel
         }
 
         string wireguardDllPath = Path.Combine(parentDir, "wireguard.dll");
-        string tunnelDllPath = Path.Combine(parentDir, "wireguard.dll");
+        string tunnelDllPath = Path.Combine(parentDir, "tunnel.dll");
 
         this.wireguardLibrary = SafeLoadLibrary.LoadLibrary(wireguardDllPath, false);
         this.tunnelLibrary = SafeLoadLibrary.LoadLibrary(tunnelDllPath, false);
@@ -460,7 +460,7 @@ internal sealed class WireguardTunnel : ITunnel
                                              .ConfigureAwait(false);
 
         return result != null
-               && result.ResponseStatus == ResponseStatus.OK;
+               && result.ResponseStatus == ResponseStatus.Ok;
     }
 
     /// <summary>
