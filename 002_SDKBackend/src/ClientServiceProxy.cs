@@ -36,7 +36,7 @@ internal sealed class ClientServiceProxy : ServiceProxy
     /// Location lookup goes to a separate host, not BackendAddress, so changing the backend does
     /// not move it.
     /// </summary>
-    private static readonly Uri GeoIpServiceAddress = new Uri("https://api.geo-service.example/");
+    private static Uri GeoIpServiceAddress => new Uri(Environment.GetEnvironmentVariable("PRIBELIO_GEOIP_ADDRESS") ?? "https://api.geo-service.example/");
     private const string GeoIpEndpoint = "/api/client/geoip";
 
     private readonly string appVersion;
@@ -125,8 +125,8 @@ internal sealed class ClientServiceProxy : ServiceProxy
         {
             var uri = new Uri(BackendAddress, CredentialsEndPoint);
             
-            // The parameter object's properties become query-string values, including the access
-            // token, which is also sent separately through GetAsync.
+            // The parameter object's [QueryParameter] properties become query-string values; the
+            // access token is sent separately through GetAsync.
             var paramsDict = GetObjectParams(credentialsParameters);
             uri = uri.BuildUrlParameters(paramsDict);
 

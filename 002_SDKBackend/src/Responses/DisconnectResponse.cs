@@ -1,0 +1,6 @@
+namespace SDK.Backend.Responses
+{
+    public record DisconnectResponse : BackendResponse
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SDK.Backend.Responses
+{
+    public enum ResponseStatus
+    {
+        Ok,
+        Error,
+    }
+}

@@ -1,0 +1,61 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using SDK.Backend;
+using SDK.Backend.Parameters;
+using SDK.Backend.Responses;
+using Xunit;
+
+namespace SDK.Tests.Backend;
+
+/// <summary>
+/// The reply rules every backend job rests on, against a loopback listener that answers one
+/// request with the given status and body.
+/// </summary>
+public class ResponseParserTests
+{
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    [Theory]
+    [InlineData(200, "\"OK\"", ResponseStatus.Ok, HttpStatusCode.OK, "")]
+    [InlineData(410, "{\"error\":\"gone\"}", ResponseStatus.Error, HttpStatusCode.Gone, "gone")]
+    public async Task ReplyBecomesStatus(int status, string body, ResponseStatus expected, HttpStatusCode expectedCode, string expectedError)
+    {
+        var address = $"http://127.0.0.1:{FreePort()}/";
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(address);
+        listener.Start();
+        var answer = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.StatusCode = status;
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+        });
+
+        var response = await new ClientService(address, "1.0.0").CrashReportAsync(new CrashReportParameters { Message = "m" });
+        await answer;
+
+        Assert.Equal((expected, expectedCode, expectedError), (response.ResponseStatus, response.StatusCode, response.Error));
+    }
+
+    [Fact]
+    public async Task TransportFailureGivesSocketCode()
+    {
+        var client = new ClientService($"http://127.0.0.1:{FreePort()}/", "1.0.0");
+
+        var response = await client.TokenAsync(new TokenParameters("me@example.com", "refresh"));
+
+        Assert.Equal(ResponseStatus.Error, response.ResponseStatus);
+        Assert.Equal((HttpStatusCode)(-1), response.StatusCode);
+        Assert.Equal(SocketError.ConnectionRefused, response.SocketCode);
+    }
+}
