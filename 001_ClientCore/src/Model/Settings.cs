@@ -319,8 +319,8 @@ namespace Client.Core.Model
                         if (instance.Language != null)
                         {
                             // The stored language is applied process-wide as part of loading,
-                            // before any caller sees the instance.
-                            LocalizedResources.ChangeLanguage(instance.Language);
+                            // before any caller sees the instance. It is stored as its ISO code.
+                            LocalizedResources.ChangeLanguage(instance.Language == "ru" ? LocalizedResources.Settings.Language.Russian : LocalizedResources.Settings.Language.English);
                         }
                         return instance;
                     }

@@ -252,12 +252,12 @@ namespace Client.Core.Model
 
             if (!IsValidAccessToken)
             {
-                if (response.ResponseResult == ResponseResult.Fail)
+                if (response.ResponseResult == ResponseResult.FAILURE)
                     response = await client.RefreshTokenAsync().ConfigureAwait(false);
 
                 if (!IsValidAccessToken)
                 {
-                    if (response.ResponseResult == ResponseResult.Succeed && response.Authorization != null)
+                    if (response.ResponseResult == ResponseResult.SUCCESS && response.Authorization != null)
                         RefreshAccessToken(response.Authorization);
                     else
                         LogOut();

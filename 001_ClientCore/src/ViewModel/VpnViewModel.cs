@@ -84,7 +84,7 @@ public sealed class VpnViewModel : ViewModel
         vpn.ShowWireguardWarning += VpnShowWireguardWarning;
         // Runs at Send priority, so ticks beat other queued UI work; the tick only rewrites the
         // elapsed-time text while connected.
-        timer = new DispatcherTimer(DispatcherPriority.Send) { Interval = TimeSpan.FromMicroseconds(100) };
+        timer = new DispatcherTimer(DispatcherPriority.Send) { Interval = TimeSpan.FromMilliseconds(100) };
         // Fires on a thread-pool thread, MulticlickDelay after Connecting begins, so Cancel stays
         // disabled long enough that a double click on Connect cannot cancel at once.
         canCancelDelayTimer = new Timer(_ =>
@@ -602,12 +602,12 @@ public sealed class VpnViewModel : ViewModel
     {
         switch (e.State)
         {
-            case IPCState.Connected:
+            case IPCState.Up:
                 NotificationHelper.Helper.Success("Notifications.Service.Up");
                 // A restored service connection restarts the load sequence.
                 parent.Parent.LoadScreen.Initialize();
                 break;
-            case IPCState.Disconnected:
+            case IPCState.Down:
                 try
                 {
                     // With the service gone, the tunnel is assumed down, so the public IP is

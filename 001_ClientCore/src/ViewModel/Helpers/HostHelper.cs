@@ -92,6 +92,11 @@ namespace Client.Core.ViewModel.Helpers
             return null;
         }
 
+        public static T? GetControl<T>(string key) where T : Control
+        {
+            return GetControl(key) as T;
+        }
+
         private static IHostBuilder CreateHostBuilder()
         {
             // One provider instance is shared by the service container and the crash-report
@@ -108,10 +113,14 @@ namespace Client.Core.ViewModel.Helpers
                             var crashReportProvider = s.GetRequiredService<CrashReportProvider>();
                             var vpnClient = new TcpVpnClient(s.GetRequiredService<ILogger<TcpVpnClient>>());
                             // Keeps the last exception message and stack for a crash report.
+                            // The service asks for the report, so it is sent at once.
                             vpnClient.CrashReportRequested += (sender, e) =>
                             {
+                                crashReportProvider.ReportData.ErrorCode = e.ErrorCode;
+                                crashReportProvider.ReportData.Level = e.Level.ToString();
                                 crashReportProvider.ReportData.Message = e.Exception?.Message;
                                 crashReportProvider.ReportData.StackTrace = e.Exception?.StackTrace;
+                                crashReportProvider.Send();
                             };
                             return vpnClient;
                         })

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
-using SDK.Backend.Models;
+using SDK.Backend.Model;
 using SDK.Core.IPC;
 using SDK.Core.IPC.Attributes;
 using SDK.Core.IPC.Responses.Model;
