@@ -264,7 +264,7 @@ namespace PribeLio
             // Only the form "-- <link>" carries credentials.
             if (e.Args.Length == 2)
             {
-                using var pipeClient = new PipeClient(Client.Core.Model.Settings.ProtocolHandlerPipeName);
+                using var pipeClient = new PipeClient(Client.Core.Model.Settings.ProtocolHandlerPipeName, logger);
                 var realArg = e.Args[1];
                 // Drops the first nine characters, then any leading slashes. A 20-character
                 // argument keeps its last 11 characters before trimming. An argument shorter than
@@ -288,7 +288,7 @@ namespace PribeLio
                                     Credentials = credentials
                                 }
                             }
-                        });
+                        }).GetAwaiter().GetResult();
                         isSuccess = true;
                         break;
                     }

@@ -167,7 +167,7 @@ namespace PribeLio
             switch (tunnelState)
             {
                 case ConnectionState.Disconnected:
-                case ConnectionState.Error:
+                case ConnectionState.Failed:
                     trayConnectMenuItem.Text = LocalizedResources.GetString("TrayMenuItem.Connect");
                     trayConnectMenuItem.Visible = true;
                     trayConnectMenuItem.Enabled = true;

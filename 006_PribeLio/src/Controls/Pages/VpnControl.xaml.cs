@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using Client.Core.Resources.Commands;
 using Client.Core.ViewModel;
 
 namespace PribeLio.Controls.Pages

@@ -1,0 +1,13 @@
+namespace PribeLio.Resources.Icons
+{
+    public partial class Settings
+    {
+        /// <summary>
+        /// Loads the icon defined in XAML; the icon has no logic of its own.
+        /// </summary>
+        public Settings()
+        {
+            InitializeComponent();
+        }
+    }
+}
