@@ -1,5 +1,6 @@
 // The one short example of SDK.Client and SDK.Backend: one command per public job, each printing
-// what came back. Backend commands talk to PRIBELIO_BACKEND_ADDRESS (geoip to
+// what came back. Service commands talk to the running service through TcpVpnClient and print the
+// events that arrive; backend commands talk to PRIBELIO_BACKEND_ADDRESS (geoip to
 // PRIBELIO_GEOIP_ADDRESS); tunnel commands talk to the node address they are given.
 // Usage: dotnet run --project examples/Example -- COMMAND ARGS...
 
@@ -9,7 +10,13 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SDK.Backend;
 using SDK.Backend.Parameters;
+using Microsoft.Extensions.Logging.Abstractions;
+using SDK.Client;
 using SDK.Core;
+using SDK.Core.DomainInfo;
+using SDK.Core.IPC;
+using SDK.Core.IPC.Requests.Configuration;
+using SDK.Core.IPC.Requests.VPN;
 
 const string AppVersion = "1.0.0";
 
@@ -18,6 +25,47 @@ const string AppVersion = "1.0.0";
 Guid installationId = new(MD5.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)));
 
 var backend = new ClientService(GlobalSettings.BackendAddress, AppVersion);
+
+string[] serviceCommands = ["connect", "signin", "authorize", "refresh", "trial", "start", "stop", "signout", "events"];
+if (serviceCommands.Contains(args.FirstOrDefault()))
+{
+    using var client = new TcpVpnClient(NullLogger<TcpVpnClient>.Instance);
+    client.IPCStateChanged += (_, e) => Console.WriteLine($"event: IPC {e.State}");
+    client.ConnectionStateChanged += (_, e) => Console.WriteLine($"event: tunnel {e.ConnectionState}");
+    client.TrafficChanged += (_, e) => Console.WriteLine($"event: traffic rx {e.RX} tx {e.TX}");
+    client.AccessTokenUpdated += (_, e) => Console.WriteLine("event: access token " + JsonConvert.SerializeObject(e.Authorization));
+    client.SignedOut += (_, e) => Console.WriteLine($"event: signed out ({e.Reason})");
+    client.InternetConnectionErrorOccured += (_, e) => Console.WriteLine($"event: internet error {e.SocketError}");
+    client.ErrorOccured += (_, e) => Console.WriteLine($"event: error {e.Status}");
+    client.CrashReportRequested += (_, e) => Console.WriteLine($"event: crash report {e.ErrorCode} {e.Exception.Message}");
+
+    // Connect sends Init, which every other command of the service needs first.
+    var session = client.Connect(new ConnectConfiguration("wireguard.exe", "cyretro.exe", AppVersion, installationId));
+    object? answer = args switch
+    {
+        ["connect"] => session,
+        ["signin", var email, var password] => client.SignIn(new AuthRequest(email, Environment.MachineName, AuthType.Password, password)),
+        ["authorize", var email, var refreshToken] => client.Authorize(new AuthorizationRequest(email, refreshToken)),
+        ["refresh"] => client.RefreshToken(),
+        ["trial"] => client.StartTrial(),
+        ["start", var protocol, var location, .. var nodes] when nodes.Length > 0 => client.StartVpn(new StartVpnRequest(
+            Enum.Parse<Protocol>(protocol, true), new(nodes.ToList()), location, Guid.NewGuid(), false)),
+        ["stop"] => client.StopVpn(),
+        ["signout"] => client.SignOut(),
+        ["events", var seconds] => $"listened {int.Parse(seconds)} s",
+        _ => null,
+    };
+    if (answer is null && args[0] != "connect")
+    {
+        Console.Error.WriteLine("Wrong arguments for " + args[0]);
+        return 1;
+    }
+
+    Print(answer);
+    // Events that the command caused arrive on the callback channel shortly after its answer.
+    Thread.Sleep(TimeSpan.FromSeconds(args is ["events", var wait] ? int.Parse(wait) : 2));
+    return 0;
+}
 
 switch (args.FirstOrDefault())
 {
@@ -75,7 +123,10 @@ switch (args.FirstOrDefault())
     default:
         Console.Error.WriteLine(
             """
-            Commands:
+            Commands against the service:
+              connect | signin EMAIL PASSWORD | authorize EMAIL REFRESH_TOKEN | refresh | trial
+              start PROTOCOL LOCATION NODE... | stop | signout | events SECONDS
+            Commands against the backend:
               signup EMAIL PASSWORD | locations TOKEN | credentials TOKEN LOCATION | products TOKEN
               licenses TOKEN | feedback EMAIL SUBJECT MESSAGE [FILE] | geoip | crashreport MESSAGE
               tunnel-connect NODE TOKEN LOCATION | tunnel-ping NODE TOKEN SESSION | tunnel-disconnect NODE TOKEN SESSION
@@ -92,7 +143,7 @@ static TunnelService Tunnel(string nodeAddress)
     return tunnel;
 }
 
-static void Print(object response)
+static void Print(object? response)
 {
     Console.WriteLine(JsonConvert.SerializeObject(response, Formatting.Indented, new StringEnumConverter()));
 }
