@@ -1,10 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
-using SDK.Backend;
-using SDK.Backend.Parameters;
-using SDK.Backend.Responses;
 using SDK.Core;
 using SDK.Core.DomainInfo;
 using SDK.Core.IPC;
@@ -12,39 +8,17 @@ using SDK.Core.IPC.Requests.Configuration;
 using SDK.Core.IPC.Responses;
 using SDK.Core.Token;
 using SDK.Service.Model;
-using Stubs.Backend;
+using SDK.Tests.Backend;
 using Xunit;
 
 namespace SDK.Tests.Service;
 
-/// <summary>
-/// The backend stand-in on a free loopback port, for the whole class.
-/// </summary>
-public sealed class StandInFixture : IDisposable
+public class TokenStorageTests : IClassFixture<BackendFixture>
 {
-    public StandInFixture()
-    {
-        App = BackendStandIn.Start("http://127.0.0.1:0");
-        Address = App.Urls.First().TrimEnd('/') + "/";
-    }
+    private const string Password = BackendFixture.Password;
+    private readonly BackendFixture standIn;
 
-    public WebApplication App { get; }
-
-    public string Address { get; }
-
-    public void Dispose()
-    {
-        App.StopAsync().GetAwaiter().GetResult();
-        ((IDisposable)App).Dispose();
-    }
-}
-
-public class TokenStorageTests : IClassFixture<StandInFixture>
-{
-    private const string Password = "secret-1";
-    private readonly StandInFixture standIn;
-
-    public TokenStorageTests(StandInFixture standIn)
+    public TokenStorageTests(BackendFixture standIn)
     {
         this.standIn = standIn;
     }
@@ -56,14 +30,7 @@ public class TokenStorageTests : IClassFixture<StandInFixture>
         return storage;
     }
 
-    private async Task<string> NewAccount()
-    {
-        var email = $"user-{Guid.NewGuid():N}@example.com";
-        var signUp = await new ClientService(standIn.Address, "1.0.0")
-            .SignUpAsync(new SignInParameters(email, Password, "device"));
-        Assert.Equal(ResponseStatus.Ok, signUp.ResponseStatus);
-        return email;
-    }
+    private async Task<string> NewAccount() => (await standIn.SignUp()).Email;
 
     private async Task<TokenStorage> SignedIn()
     {
