@@ -19,7 +19,7 @@ using Xunit;
 namespace SDK.Tests.EndToEnd;
 
 /// <summary>
-/// The backend stand-in, the service's own start and one client, for the whole class.
+/// The backend stand-in and the service's own start, for the whole class.
 /// </summary>
 public sealed class ServiceFixture : IDisposable
 {
@@ -28,27 +28,26 @@ public sealed class ServiceFixture : IDisposable
         Backend = BackendStandIn.Start(GlobalSettings.BackendAddress);
         Service = SDK.Service.Program.CreateHost(Array.Empty<string>());
         Service.Start();
-        Client = new TcpVpnClient(NullLogger<TcpVpnClient>.Instance);
     }
 
     public WebApplication Backend { get; set; }
 
     public IHost Service { get; }
 
-    public TcpVpnClient Client { get; }
-
     public static ConnectConfiguration Configuration { get; } = new("wireguard", "cyretro", "1.0.0", Guid.NewGuid());
 
     public void Dispose()
     {
-        Client.Dispose();
         Service.StopAsync().GetAwaiter().GetResult();
         Service.Dispose();
         Backend.StopAsync().GetAwaiter().GetResult();
     }
 }
 
-public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
+/// <summary>
+/// Each test connects a client of its own, whose tunnel state starts Unknown once the link is up.
+/// </summary>
+public class ServiceEndToEndTests : IClassFixture<ServiceFixture>, IDisposable
 {
     private const string Password = "secret-1";
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
@@ -58,8 +57,21 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
     public ServiceEndToEndTests(ServiceFixture fixture)
     {
         this.fixture = fixture;
-        client = fixture.Client;
-        Assert.Null(client.ConnectAsync(ServiceFixture.Configuration).GetAwaiter().GetResult()?.ErrorCode);
+        client = new TcpVpnClient(NullLogger<TcpVpnClient>.Instance);
+        connected = client.ConnectAsync(ServiceFixture.Configuration);
+    }
+
+    private readonly Task<SDK.Core.IPC.Responses.AuthorizationResult> connected;
+
+    public void Dispose() => client.Dispose();
+
+    private async Task LinkUp()
+    {
+        await connected;
+        var deadline = DateTime.UtcNow + Wait;
+        while (client.IPCState != IPCState.Up && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+        Assert.Equal(IPCState.Up, client.IPCState);
     }
 
     private static async Task<(string Email, string RefreshToken)> NewAccount()
@@ -73,6 +85,7 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
 
     private async Task SignedIn()
     {
+        await connected;
         var (email, _) = await NewAccount();
         var response = await client.SignInAsync(new AuthRequest(email, "device", AuthType.Password, Password));
         Assert.Equal(ResponseResult.SUCCESS, response.ResponseResult);
@@ -100,18 +113,16 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task ConnectOpensTheLinkAndAnswersNoSession()
     {
+        await LinkUp();
         await client.SignOutAsync();
 
         Assert.Null(await client.ConnectAsync(ServiceFixture.Configuration));
-        var deadline = DateTime.UtcNow + Wait;
-        while (client.IPCState != IPCState.Up && DateTime.UtcNow < deadline)
-            await Task.Delay(50);
-        Assert.Equal(IPCState.Up, client.IPCState);
     }
 
     [Fact]
     public async Task SignInThenRefreshSendsTheNewToken()
     {
+        await connected;
         var (email, _) = await NewAccount();
         var signIn = await client.SignInAsync(new AuthRequest(email, "device", AuthType.Password, Password));
         Assert.Equal(ResponseResult.SUCCESS, signIn.ResponseResult);
@@ -130,6 +141,7 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task WrongPasswordFailsAndLeavesNoSession()
     {
+        await connected;
         await client.SignOutAsync();
         var (email, _) = await NewAccount();
 
@@ -143,6 +155,7 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task AuthorizeByRefreshTokenOpensASession()
     {
+        await connected;
         var (email, refreshToken) = await NewAccount();
 
         var response = await client.AuthorizeAsync(new AuthorizationRequest(email, refreshToken));
@@ -165,6 +178,7 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task StartVpnWhileSignedOutFails()
     {
+        await connected;
         await client.SignOutAsync();
 
         var response = await client.StartVpnAsync(new StartVpnRequest(Protocol.WireGuard, new Collection<string> { GlobalSettings.BackendAddress }, "us", Guid.NewGuid(), false));
@@ -176,18 +190,22 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>
     [Fact]
     public async Task StopWithoutTunnelSendsTheCurrentState()
     {
-        EventHandler<ConnectionStateChangedEventArgs>? handler = null;
-        await client.ConnectAsync(ServiceFixture.Configuration);
-        var deadline = DateTime.UtcNow + Wait;
-        while (client.IPCState != IPCState.Up && DateTime.UtcNow < deadline)
-            await Task.Delay(50);
+        await LinkUp();
+        // Events another test's client left undelivered arrive right after the handshake; one of
+        // them may already have told the state, which a repeated state does not raise again.
+        await Task.Delay(700);
+        if (client.ConnectionState != ConnectionState.Unknown)
+        {
+            Assert.True((await client.StopVpnAsync()).IsSuccess);
+            Assert.Equal(ConnectionState.Disconnected, client.ConnectionState);
+            return;
+        }
 
-        var state = client.ConnectionState == ConnectionState.Disconnected
-            ? new ConnectionStateChangedEventArgs(ConnectionState.Disconnected)
-            : await NextEvent<ConnectionStateChangedEventArgs>(
-                h => client.ConnectionStateChanged += handler = (_, e) => h(e),
-                _ => client.ConnectionStateChanged -= handler,
-                async () => Assert.True((await client.StopVpnAsync()).IsSuccess));
+        EventHandler<ConnectionStateChangedEventArgs>? handler = null;
+        var state = await NextEvent<ConnectionStateChangedEventArgs>(
+            h => client.ConnectionStateChanged += handler = (_, e) => h(e),
+            _ => client.ConnectionStateChanged -= handler,
+            async () => Assert.True((await client.StopVpnAsync()).IsSuccess));
 
         Assert.Equal(ConnectionState.Disconnected, state.ConnectionState);
     }
