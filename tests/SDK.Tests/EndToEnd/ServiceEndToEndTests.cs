@@ -111,9 +111,14 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>, IDisposable
     }
 
     [Fact]
-    public async Task ConnectOpensTheLinkAndAnswersNoSession()
+    public async Task ConnectOpensTheLinkTellsTheTunnelStateAndAnswersNoSession()
     {
         await LinkUp();
+        var deadline = DateTime.UtcNow + Wait;
+        while (client.ConnectionState == ConnectionState.Unknown && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+        Assert.Equal(ConnectionState.Disconnected, client.ConnectionState);
+
         await client.SignOutAsync();
 
         Assert.Null(await client.ConnectAsync(ServiceFixture.Configuration));
@@ -185,29 +190,6 @@ public class ServiceEndToEndTests : IClassFixture<ServiceFixture>, IDisposable
 
         Assert.Equal(ResponseResult.FAILURE, response.ResponseResult);
         Assert.False(response.IsSuccess);
-    }
-
-    [Fact]
-    public async Task StopWithoutTunnelSendsTheCurrentState()
-    {
-        await LinkUp();
-        // Events another test's client left undelivered arrive right after the handshake; one of
-        // them may already have told the state, which a repeated state does not raise again.
-        await Task.Delay(700);
-        if (client.ConnectionState != ConnectionState.Unknown)
-        {
-            Assert.True((await client.StopVpnAsync()).IsSuccess);
-            Assert.Equal(ConnectionState.Disconnected, client.ConnectionState);
-            return;
-        }
-
-        EventHandler<ConnectionStateChangedEventArgs>? handler = null;
-        var state = await NextEvent<ConnectionStateChangedEventArgs>(
-            h => client.ConnectionStateChanged += handler = (_, e) => h(e),
-            _ => client.ConnectionStateChanged -= handler,
-            async () => Assert.True((await client.StopVpnAsync()).IsSuccess));
-
-        Assert.Equal(ConnectionState.Disconnected, state.ConnectionState);
     }
 
     [Fact]

@@ -102,4 +102,15 @@ public class TunnelProviderTests
         Assert.True((await second).IsSuccess);
         Assert.False(tunnels[1].IsDisposed);
     }
+
+    [Fact]
+    public async Task StopWithoutTunnelRaisesTheCurrentState()
+    {
+        var states = new List<ConnectionState>();
+        proxy.StateChanged += (_, e) => states.Add(e.ConnectionState);
+
+        await provider.StopTunnelAsync();
+
+        Assert.Equal(new[] { ConnectionState.Disconnected }, states);
+    }
 }

@@ -18,11 +18,13 @@ internal sealed class ConfigurationController : IController
 {
     private readonly TokenStorage tokenStorage;
     private readonly ClientConfiguration clientConfiguration;
+    private readonly TunnelNotificationProxy tunnelNotificationProxy;
 
-    public ConfigurationController(TokenStorage tokenStorage, ClientConfiguration clientConfiguration)
+    public ConfigurationController(TokenStorage tokenStorage, ClientConfiguration clientConfiguration, TunnelNotificationProxy tunnelNotificationProxy)
     {
         this.tokenStorage = tokenStorage;
         this.clientConfiguration = clientConfiguration;
+        this.tunnelNotificationProxy = tunnelNotificationProxy;
     }
 
     public ITopLevelMessage CreateMessage() => new ConfigurationMessage();
@@ -31,7 +33,8 @@ internal sealed class ConfigurationController : IController
     public MethodResponse Handshake(EmptyRequest request) => new(ResponseResult.SUCCESS, string.Empty);
 
     /// <summary>
-    /// Keeps what the client says of itself and answers the current session, or null.
+    /// Keeps what the client says of itself and answers the current session, or null. The tunnel
+    /// state is raised again, so a client that has just connected learns it on the callback channel.
     /// </summary>
     [Method("Init")]
     public AuthorizationResult? Init(InitRequest request)
@@ -42,6 +45,7 @@ internal sealed class ConfigurationController : IController
         clientConfiguration.AppVersion = request.AppVersion;
         clientConfiguration.InstallationId = request.InstallationUID;
         tokenStorage.Initialize(request.AppVersion);
+        tunnelNotificationProxy.RaiseCurrentState();
         return tokenStorage.Authorization;
     }
 
