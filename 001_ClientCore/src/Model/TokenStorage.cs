@@ -335,11 +335,15 @@ namespace Client.Core.Model
             var entitlementsToRemove = entitlements.Where(p => !result.Entitlements.Contains(p));
             var entitlementsToAdd = result.Entitlements.Where(p => !entitlements.Contains(p));
 
-            foreach (var p in entitlementsToRemove)
-                Entitelements.Remove(p);
+            // The settings page binds the collection and takes this lock to read it.
+            lock (Entitelements)
+            {
+                foreach (var p in entitlementsToRemove)
+                    Entitelements.Remove(p);
 
-            foreach (var p in entitlementsToAdd)
-                Entitelements.Add(p);
+                foreach (var p in entitlementsToAdd)
+                    Entitelements.Add(p);
+            }
 
             EntitelementsChanged?.Invoke(this, System.EventArgs.Empty);
 
@@ -370,7 +374,8 @@ namespace Client.Core.Model
             DiscoveryAddresses = null;
             AccessTokenExpiredAt = DateTime.MinValue;
             StatusCode = HttpStatusCode.Unauthorized;
-            Entitelements.Clear();
+            lock (Entitelements)
+                Entitelements.Clear();
             Error = null;
             // Raised on every Clear, including a sign-out the user asked for.
             TokenExpired?.Invoke(this, new System.EventArgs());

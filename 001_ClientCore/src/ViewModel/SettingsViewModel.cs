@@ -10,6 +10,7 @@ using System.Drawing.Text;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Input;
 
 namespace Client.Core.ViewModel
@@ -69,6 +70,9 @@ namespace Client.Core.ViewModel
 
             tokenStorage = ServiceProvider.GetRequiredService<TokenStorage>();
             tokenStorage.EntitelementsChanged += ProtocolsCollectionChanged;
+            // The token storage changes the protocols on the load and callback threads, under a
+            // lock on the collection; the list takes the same lock.
+            BindingOperations.EnableCollectionSynchronization(Protocols, Protocols);
             SelectProtocolCommand = new DelegateCommand(SelectProtocol);
 
             // Crash reports always carry the current protocol; SettingsProtocolChanged keeps it
