@@ -1,13 +1,17 @@
 using System;
+using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Client.Core.Model;
 using Client.Core.Model.IPC;
 using Client.Core.Model.IPC.Controllers;
 using Client.Core.Model.IPC.Pipes;
+using Client.Core.ViewModel.Helpers;
 using Client.Core.ViewModel.StateMachine;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using SDK.Core;
 using SDK.Core.IPC.Providers;
 using SDK.Core.Tunnel;
 
@@ -17,7 +21,8 @@ namespace Client.Core.ViewModel
     /// View model of the main window. It owns the load, login and pages screens, starts the first
     /// load off the UI thread, switches between the login screen and the pages as the session
     /// changes, and serves the sign-in deep links that another copy of the app sends over the
-    /// protocol-handler pipe.
+    /// protocol-handler pipe. The subscription, trial and internet-error prompts of the session
+    /// are shown on the error screen, above the login screen.
     /// </summary>
     public sealed class MainViewModel : ViewModel
     {
@@ -37,6 +42,11 @@ namespace Client.Core.ViewModel
         private double windowsHeight = DefaultWindowsHeight;
         private bool disposed;
 
+        /// <summary>
+        /// 1 once this session's plan has been looked at on sign-in; back to 0 on sign-out.
+        /// </summary>
+        private int planChecked;
+
         public MainViewModel()
             : base(typeof(ILogger<MainViewModel>))
         {
@@ -51,6 +61,8 @@ namespace Client.Core.ViewModel
             tokenStorage.SignedIn += TokenStorageSignedIn;
             tokenStorage.SignedOut += TokenStorageSignedOut;
             tokenStorage.TokenExpired += TokenStorageSignedOut;
+            tokenStorage.SubscriptionExpired += TokenStorageSubscriptionExpired;
+            tokenStorage.SocketErrorOccured += TokenStorageSocketErrorOccured;
 
             // The protocol-handler server: deep links come in as Login.Complete requests.
             loginController = new LoginController(ServiceProvider.GetRequiredService<ILogger<LoginController>>());
@@ -119,6 +131,8 @@ namespace Client.Core.ViewModel
                 tokenStorage.SignedIn -= TokenStorageSignedIn;
                 tokenStorage.SignedOut -= TokenStorageSignedOut;
                 tokenStorage.TokenExpired -= TokenStorageSignedOut;
+                tokenStorage.SubscriptionExpired -= TokenStorageSubscriptionExpired;
+                tokenStorage.SocketErrorOccured -= TokenStorageSocketErrorOccured;
                 PagesScreen.Vpn?.Dispose();
                 PagesScreen.Dispose();
                 LoadScreen.Dispose();
@@ -166,9 +180,79 @@ namespace Client.Core.ViewModel
             }
         }
 
-        private void TokenStorageSignedIn(object sender, EventArgs e) => LoginScreen.Hide();
+        /// <summary>
+        /// SignedIn comes again on every token refresh, so the plan is looked at once a session, on
+        /// the first answer the backend gave: an account with no entitlements is offered the trial
+        /// when it has one, else told that its subscription is inactive.
+        /// </summary>
+        private void TokenStorageSignedIn(object sender, EventArgs e)
+        {
+            LoginScreen.Hide();
 
-        private void TokenStorageSignedOut(object sender, EventArgs e) => LoginScreen.Show();
+            if (tokenStorage.StatusCode != HttpStatusCode.OK || Interlocked.Exchange(ref planChecked, 1) == 1 || tokenStorage.IsSubscribed())
+            {
+                return;
+            }
+
+            if (tokenStorage.IsTrialAvailable)
+            {
+                Application.Current.Dispatcher.Invoke(() => ErrorScreen.ShowError("Error.Trial.Title", "Error.Trial.Message", "Error.Trial.StartTrial", "Error.Trial.Skip", true, () =>
+                {
+                    ErrorScreen.Hide();
+                    _ = Task.Run(StartTrial);
+                }, ErrorScreen.Hide));
+            }
+            else
+            {
+                ShowInactiveSubscription();
+            }
+        }
+
+        private void TokenStorageSignedOut(object sender, EventArgs e)
+        {
+            planChecked = 0;
+            LoginScreen.Show();
+        }
+
+        private void TokenStorageSubscriptionExpired(object sender, EventArgs e) => ShowInactiveSubscription();
+
+        /// <summary>
+        /// The VPN page acts on the internet problem as on any other, and the user is told.
+        /// </summary>
+        private void TokenStorageSocketErrorOccured(object sender, SocketErrorEventArgs e)
+        {
+            RiseInternetProblemOccured(e.SocketError);
+            Application.Current.Dispatcher.Invoke(() => ErrorScreen.ShowError("Error.NoInternetConnection", false));
+        }
+
+        /// <summary>
+        /// The plan button opens the pricing page; the switch-user button ends the session.
+        /// </summary>
+        private void ShowInactiveSubscription()
+        {
+            Application.Current.Dispatcher.Invoke(() => ErrorScreen.ShowError("Error.InactiveSubscription.Title", "Error.InactiveSubscription.Message", "Error.InactiveSubscription.PlanBtn", "Error.InactiveSubscription.SwitchUserBtn", true, () =>
+            {
+                UriHelper.OpenInBrowser(UriHelper.ChoosePlan);
+                ErrorScreen.Hide();
+            }, () =>
+            {
+                ErrorScreen.Hide();
+                LogOut();
+            }));
+        }
+
+        private void StartTrial()
+        {
+            try
+            {
+                tokenStorage.StartTrial();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError(ex, "client.trial.start_failed");
+                Application.Current.Dispatcher.Invoke(() => ErrorScreen.ShowError("Error.Default", true));
+            }
+        }
 
         /// <summary>
         /// Raised on the pipe thread. A link that gave no refresh token (it could not be parsed)
