@@ -328,16 +328,17 @@ namespace Client.Core.Model
             AccessToken = result.AccessToken;
             AccessTokenExpiredAt = result.ExpiredAt;
 
-            // The snapshot keeps the lazy Where queries from enumerating the collection while it
-            // is being changed.
-            var entitlements = Entitelements.ToList();
-
-            var entitlementsToRemove = entitlements.Where(p => !result.Entitlements.Contains(p));
-            var entitlementsToAdd = result.Entitlements.Where(p => !entitlements.Contains(p));
-
-            // The settings page binds the collection and takes this lock to read it.
+            // The settings page binds the collection and takes this lock to read it; the load and
+            // callback threads take it here, so one sync runs at a time from snapshot to change.
             lock (Entitelements)
             {
+                // The snapshot keeps the lazy Where queries from enumerating the collection while
+                // it is being changed.
+                var entitlements = Entitelements.ToList();
+
+                var entitlementsToRemove = entitlements.Where(p => !result.Entitlements.Contains(p));
+                var entitlementsToAdd = result.Entitlements.Where(p => !entitlements.Contains(p));
+
                 foreach (var p in entitlementsToRemove)
                     Entitelements.Remove(p);
 
