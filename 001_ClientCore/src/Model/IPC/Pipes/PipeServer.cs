@@ -111,7 +111,19 @@ namespace Client.Core.Model.IPC.Pipes
                             // Each connected client gets exactly one request and one reply, after
                             // which the pipe is disconnected.
                             var pipeMessenger = new PipeMessenger<NamedPipeServerStream>(this.pipe);
-                            var content = await pipeMessenger.Read().ConfigureAwait(false);
+                            string content;
+                            try
+                            {
+                                content = await pipeMessenger.Read().ConfigureAwait(false);
+                            }
+                            catch (IOException)
+                            {
+                                // A client that closes before its request is read is dropped, so
+                                // the instance can accept the next client.
+                                this.pipe.Disconnect();
+
+                                continue;
+                            }
 
                             // A null result from the controller means no reply is sent, and the
                             // client is simply disconnected.
