@@ -41,6 +41,7 @@ namespace Client.Core.ViewModel.Helpers
 
         private static string ArchiveDir { get; }
         private static IHostBuilder? hostBuilder;
+        private static Action<IServiceCollection>? singletons;
 
         /// <summary>
         /// Needs Application.Current, so it must first run after the WPF application exists.
@@ -68,11 +69,13 @@ namespace Client.Core.ViewModel.Helpers
 
         /// <summary>
         /// Builds a new host with the added singleton; services already taken from the old Host
-        /// stay with it.
+        /// stay with it. A host builder builds only once, so each call starts a new builder with
+        /// every singleton registered so far.
         /// </summary>
         public static void RegisterSigletone<T>(T instance) where T : class
         {
-            hostBuilder = hostBuilder!.ConfigureServices(services => services.AddSingleton(instance));
+            singletons += services => services.AddSingleton(instance);
+            hostBuilder = CreateHostBuilder().ConfigureServices(singletons);
             Host = hostBuilder.Build();
         }
 
