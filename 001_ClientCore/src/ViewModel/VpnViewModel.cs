@@ -350,8 +350,7 @@ public sealed class VpnViewModel : ViewModel
         // differs from the one in use; with Auto, it is compared with the best protocol from the
         // token storage.
         if ((vpn.TunnelState is ConnectionState.Connected or ConnectionState.Connecting)
-            && ((e.Protocol != Protocol.Auto && e.OldProtocol != Protocol.Auto
-            && e.Protocol != vpn.ActiveProtocol) ||
+            && ((e.Protocol != Protocol.Auto && e.Protocol != vpn.ActiveProtocol) ||
                 (e.Protocol == Protocol.Auto && vpn.ActiveProtocol != tokenStorage.GetBestProtocol())))
         {
             criticalErrorPage.ShowError(
