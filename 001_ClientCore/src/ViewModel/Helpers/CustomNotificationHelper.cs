@@ -104,7 +104,7 @@ namespace Client.Core.ViewModel.Helpers
                     if (activeNotifications.Contains(window))
                     {
                         activeNotifications.Remove(window);
-                        var area = Screen.PrimaryScreen.WorkingArea;
+                        var area = SystemParameters.WorkArea;
                         for (var i = 0; i < activeNotifications.Count; i++)
                         {
                             // Each slot is the window height plus a 20-unit gap; with height 100,
@@ -122,7 +122,7 @@ namespace Client.Core.ViewModel.Helpers
             {
                 if (sender is Window window)
                 {
-                    var area = Screen.PrimaryScreen.WorkingArea;
+                    var area = SystemParameters.WorkArea;
                     window.Left = area.Right - window.Width - 20d;
                     // New window goes one slot above the ones already shown; with two shown and
                     // height 100, Top = Bottom - 360.
