@@ -22,11 +22,11 @@ namespace Client.Core.Model
 				return zeroValue;
 
 			// Tries TB down to bytes and picks the largest unit of which the value is at least a
-			// tenth, e.g. 200 bytes is above 0.1 kB and gives "0.2 kB".
+			// tenth, e.g. 200 bytes is above 0.1 kB and gives "0.2 kB"; zero is given in bytes.
 			for (long oneDimPower = 4; oneDimPower >= 0; oneDimPower--)
 			{
 				double oneDimMult = oneDimPower > 0 ? Math.Pow(1024, oneDimPower) : 1;
-				if (bytes >= oneDimMult * 0.1)
+				if (bytes >= oneDimMult * 0.1 || oneDimPower == 0)
 				{
 					string dimText = (oneDimPower - 1) switch
 					{
