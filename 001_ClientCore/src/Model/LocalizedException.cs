@@ -49,5 +49,15 @@ namespace Client.Core.Model
 		}
 
 		public bool ReportError { get; }
+
+		/// <summary>
+		/// Writes the "ReportError" entry that the deserialization constructor reads.
+		/// </summary>
+		[Obsolete(DiagnosticId = "SYSLIB0051")]
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("ReportError", ReportError);
+		}
 	}
 }
