@@ -151,6 +151,7 @@ namespace Client.Core.ViewModel
 
                     feedback?.Dispose();
                     Error?.Dispose();
+                    CriticalError?.Dispose();
                     tokenStorage.SignedIn -= TokenStorageEmailChanged;
                     tokenStorage.SignedOut -= TokenStorageEmailChanged;
                     LocalizedResources.LanguageChanged -= LanguageChanged;

@@ -249,6 +249,12 @@ namespace Client.Core.ViewModel
             if (disposing)
             {
                 tokenStorage.EntitelementsChanged -= ProtocolsCollectionChanged;
+                settings.ProtocolChanged -= SettingsProtocolChanged;
+                settings.PropertyChanged -= SettingsPropertyChanged;
+                foreach (var language in Languages)
+                    language.Dispose();
+                foreach (var theme in Themes)
+                    theme.Dispose();
             }
 
             base.Dispose(disposing);

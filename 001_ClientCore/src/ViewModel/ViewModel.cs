@@ -177,10 +177,11 @@ namespace Client.Core.ViewModel
         /// <param name="disposing">Represents whether the object would be disposed or not.</param>
         protected virtual void Dispose(bool disposing)
         {
-            // The flag makes repeated calls harmless. No resources are released here; derived
-            // classes override this to add cleanup.
+            // The flag makes repeated calls harmless. Only the language handler is released here;
+            // derived classes override this to add cleanup.
             if (!disposedValue)
             {
+                LocalizedResources.LanguageChanged -= LanguageChanged;
                 disposedValue = true;
             }
         }
