@@ -134,9 +134,14 @@ namespace Client.Core.ViewModel
 
                         response = await func.Invoke(parameters.Invoke()).ConfigureAwait(false);
 
-                        // A second 401, or a 403 after the refresh, ends the session. Any other
+                        // A second 401, or a 403 after the refresh, ends the session. A socket
+                        // failure of the retry is raised as for the first attempt. Any other
                         // status from the retry is returned as-is.
-                        if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                        if ((System.Net.Sockets.SocketError)response.SocketCode != SocketError.Success)
+                        {
+                            InternetProblemOccured?.Invoke(null, new SocketErrorEventArgs(response.SocketCode));
+                        }
+                        else if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                         {
                             logger.LogCritical($"{"client.access_token.authentication_failed"}.{response.StatusCode}.{response.Result}");
                             tokenStorage.LogOut();
@@ -216,7 +221,7 @@ namespace Client.Core.ViewModel
 
                 // The timestamp uses UTC and the invariant culture, so the file name does not
                 // depend on the machine's time zone or locale.
-                ArchiveFilePath = Path.Combine(TmpDirectoryPath, $"{Settings.InstallationUUID}_{DateTime.UtcNow.ToString("yyyy_MM_dd_hh_mm_ss", CultureInfo.InvariantCulture)}.zip");
+                ArchiveFilePath = Path.Combine(TmpDirectoryPath, $"{Settings.InstallationUUID}_{DateTime.UtcNow.ToString("yyyy_MM_dd_HH_mm_ss", CultureInfo.InvariantCulture)}.zip");
 
                 // ZipArchiveMode.Create cannot open an existing file, so a same-named archive is
                 // removed first.
