@@ -33,8 +33,7 @@ namespace PribeLio.Controls.Common
         public static readonly DependencyProperty FilesProperty =
             DependencyProperty.Register("Files",
                 typeof(IList<FileInfo>),
-                typeof(DropDownControl),
-                new PropertyMetadata(new System.Collections.ObjectModel.ObservableCollection<FileInfo>()));
+                typeof(DropDownControl));
 
         public DropDownControl()
         {
@@ -43,6 +42,8 @@ namespace PribeLio.Controls.Common
             IsDragging = false;
             IsValid = false;
             IsHitTestVisible = false;
+            // Each control gets its own list; a binding set later replaces it.
+            SetCurrentValue(FilesProperty, new System.Collections.ObjectModel.ObservableCollection<FileInfo>());
         }
 
         public bool IsDragging

@@ -18,8 +18,7 @@ namespace PribeLio.Controls.Common
         public static readonly DependencyProperty FilesProperty =
             DependencyProperty.Register("Files",
                 typeof(IList<FileInfo>),
-                typeof(FilePicker),
-                new PropertyMetadata(new System.Collections.ObjectModel.ObservableCollection<FileInfo>()));
+                typeof(FilePicker));
 
         public static readonly DependencyProperty ValidationErrorProperty =
             DependencyProperty.Register("ValidationError",
@@ -29,6 +28,8 @@ namespace PribeLio.Controls.Common
         public FilePicker()
         {
             InitializeComponent();
+            // Each control gets its own list; a binding set later replaces it.
+            SetCurrentValue(FilesProperty, new System.Collections.ObjectModel.ObservableCollection<FileInfo>());
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
