@@ -67,16 +67,15 @@ namespace PribeLio.Controls.Common
 
         private void AttachButtonClick(object sender, RoutedEventArgs e)
         {
-            // With Multiselect off, FileNames holds at most one path. A cancelled dialog leaves it
-            // empty.
+            // With Multiselect off, FileNames holds at most one path. A cancelled dialog leaves
+            // Files as it was.
             var fileDialog = new OpenFileDialog
             {
                 Multiselect = false,
                 Filter = "Images (*.JPG;*.PNG;*.GIF)|*.jpg;*.png;*.gif;"
             };
-            fileDialog.ShowDialog();
 
-            if (Files != null)
+            if (fileDialog.ShowDialog() == true && Files != null)
             {
                 var files = fileDialog.FileNames.Select(p => new FileInfo(p)).ToList();
                 var result = new Client.Core.Resources.Validators.FilesValidator().Validate(files, CultureInfo.InvariantCulture);
