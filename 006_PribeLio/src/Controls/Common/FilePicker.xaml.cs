@@ -85,6 +85,7 @@ namespace PribeLio.Controls.Common
 
                 if (result.IsValid)
                 {
+                    ValidationError = null;
                     foreach (var file in files)
                     {
                         Files.Add(file);
