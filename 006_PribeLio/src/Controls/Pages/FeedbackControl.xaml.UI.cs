@@ -82,7 +82,8 @@ namespace PribeLio.Controls.Pages
                 {
                     try
                     {
-                        dragLeaveTimer?.Dispose();
+                        // Clearing the field lets the next DragLeave make a new timer.
+                        Interlocked.Exchange(ref dragLeaveTimer, null)?.Dispose();
                     }
                     catch { }
 
