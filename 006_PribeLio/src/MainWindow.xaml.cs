@@ -98,6 +98,7 @@ namespace PribeLio
                 if (disposing)
                 {
                     trayIcon.MouseDoubleClick -= Open;
+                    LocalizedResources.LanguageChanged -= LanguageChanged;
                     // Hidden before disposal so the icon does not stay in the notification area.
                     trayIcon.Visible = false;
                     trayIcon.Dispose();
