@@ -18,8 +18,7 @@ namespace PribeLio.Controls.Common
         public static readonly DependencyProperty FilesProperty =
             DependencyProperty.Register("Files",
                 typeof(IList<FileInfo>),
-                typeof(FilePicker),
-                new PropertyMetadata(new System.Collections.ObjectModel.ObservableCollection<FileInfo>()));
+                typeof(FilePicker));
 
         public static readonly DependencyProperty ValidationErrorProperty =
             DependencyProperty.Register("ValidationError",
@@ -29,6 +28,8 @@ namespace PribeLio.Controls.Common
         public FilePicker()
         {
             InitializeComponent();
+            // Each control gets its own list; a binding set later replaces it.
+            SetCurrentValue(FilesProperty, new System.Collections.ObjectModel.ObservableCollection<FileInfo>());
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -66,16 +67,15 @@ namespace PribeLio.Controls.Common
 
         private void AttachButtonClick(object sender, RoutedEventArgs e)
         {
-            // With Multiselect off, FileNames holds at most one path. A cancelled dialog leaves it
-            // empty.
+            // With Multiselect off, FileNames holds at most one path. A cancelled dialog leaves
+            // Files as it was.
             var fileDialog = new OpenFileDialog
             {
                 Multiselect = false,
                 Filter = "Images (*.JPG;*.PNG;*.GIF)|*.jpg;*.png;*.gif;"
             };
-            fileDialog.ShowDialog();
 
-            if (Files != null)
+            if (fileDialog.ShowDialog() == true && Files != null)
             {
                 var files = fileDialog.FileNames.Select(p => new FileInfo(p)).ToList();
                 var result = new Client.Core.Resources.Validators.FilesValidator().Validate(files, CultureInfo.InvariantCulture);
@@ -85,6 +85,7 @@ namespace PribeLio.Controls.Common
 
                 if (result.IsValid)
                 {
+                    ValidationError = null;
                     foreach (var file in files)
                     {
                         Files.Add(file);
