@@ -41,6 +41,13 @@ public sealed class MethodProvider
         }
 
         var task = (dynamic?)Method!.Invoke(controller, args);
+        if (Method.ReturnType == typeof(Task))
+        {
+            // A plain task has no result to give back, so it is only waited for.
+            ((Task?)task)?.GetAwaiter().GetResult();
+            return null;
+        }
+
         return task == null ? null : task.GetAwaiter().GetResult();
     }
 
@@ -76,7 +83,7 @@ public sealed class MethodProvider
                         continue;
                     }
 
-                    data.Add(parameter, node.ToObject(parameter.ParameterType));
+                    data.Add(parameter, node.Value.ToObject(parameter.ParameterType));
                 }
             }
         }

@@ -18,10 +18,13 @@ public class ControllerProviderTests
 
         public object? Negate { get; set; }
 
+        public object? Add { get; set; }
+
         public void Assign(string name, object value)
         {
             if (name == nameof(Sum)) Sum = value;
             if (name == nameof(Negate)) Negate = value;
+            if (name == nameof(Add)) Add = value;
         }
     }
 
@@ -35,15 +38,27 @@ public class ControllerProviderTests
 
         [Method("Negate")]
         public Task<int> Negate(Numbers numbers) => Task.FromResult(-numbers.A);
+
+        [Method("Add")]
+        public int Add(int a, Numbers more) => a + more.A + more.B;
+
+        public int Stored { get; private set; }
+
+        [Method("Store")]
+        public async Task Store(Numbers numbers)
+        {
+            await Task.Yield();
+            Stored = numbers.A;
+        }
     }
 
-    private static ControllerProvider CreateProvider()
+    private static ControllerProvider CreateProvider(CalcController? controller = null)
     {
         var services = new ServiceCollection()
             .AddTransient<ControllerMethodsProvider>()
             .AddTransient<MethodProvider>()
             .BuildServiceProvider();
-        return new ControllerProvider(services, new CalcController());
+        return new ControllerProvider(services, controller ?? new CalcController());
     }
 
     private static string Request(DateTime timeStamp, string controller, string methods) =>
@@ -58,6 +73,19 @@ public class ControllerProviderTests
         Assert.Equal(ResponseResult.SUCCESS, response.ResponseResult);
         Assert.Equal(5, response.Controllers["Calc"]["Sum"]!.Value<int>());
         Assert.Equal(-7, response.Controllers["Calc"]["Negate"]!.Value<int>());
+    }
+
+    [Fact]
+    public void MethodsOfSeveralArgumentsOrAPlainTaskAnswer()
+    {
+        var controller = new CalcController();
+
+        var answer = CreateProvider(controller).Execute(Request(DateTime.UtcNow, "Calc", "{\"Add\":{\"a\":1,\"more\":{\"A\":2,\"B\":3}},\"Store\":{\"A\":7}}"));
+
+        var response = JsonMessageConverter.DeserializeObject<RootResponse>(answer);
+        Assert.Equal(ResponseResult.SUCCESS, response.ResponseResult);
+        Assert.Equal(6, response.Controllers["Calc"]["Add"]!.Value<int>());
+        Assert.Equal(7, controller.Stored);
     }
 
     [Fact]
