@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json;
 
 namespace SDK.Backend.Responses
 {
@@ -20,8 +21,10 @@ namespace SDK.Backend.Responses
 
         /// <summary>
         /// The status fields are set to success here as well. The collection is stored as given,
-        /// null included.
+        /// null included. A wrapped collection reply is read through this constructor, so its
+        /// items reach Collection.
         /// </summary>
+        [JsonConstructor]
         public CollectionResponse(IReadOnlyCollection<T> collection)
         {
             this.collection = collection;

@@ -23,10 +23,10 @@ public class ResponseParserTests
         return port;
     }
 
-    [Theory]
-    [InlineData(200, "\"OK\"", ResponseStatus.Ok, HttpStatusCode.OK, "")]
-    [InlineData(410, "{\"error\":\"gone\"}", ResponseStatus.Error, HttpStatusCode.Gone, "gone")]
-    public async Task ReplyBecomesStatus(int status, string body, ResponseStatus expected, HttpStatusCode expectedCode, string expectedError)
+    /// <summary>
+    /// Runs the call against a listener that answers its one request with the status and body.
+    /// </summary>
+    private static async Task<T> Answered<T>(int status, string body, Func<ClientService, Task<T>> call)
     {
         var address = $"http://127.0.0.1:{FreePort()}/";
         using var listener = new HttpListener();
@@ -41,10 +41,28 @@ public class ResponseParserTests
             context.Response.Close();
         });
 
-        var response = await new ClientService(address, "1.0.0").CrashReportAsync(new CrashReportParameters { Message = "m" });
+        var response = await call(new ClientService(address, "1.0.0"));
         await answer;
+        return response;
+    }
+
+    [Theory]
+    [InlineData(200, "\"OK\"", ResponseStatus.Ok, HttpStatusCode.OK, "")]
+    [InlineData(410, "{\"error\":\"gone\"}", ResponseStatus.Error, HttpStatusCode.Gone, "gone")]
+    public async Task ReplyBecomesStatus(int status, string body, ResponseStatus expected, HttpStatusCode expectedCode, string expectedError)
+    {
+        var response = await Answered(status, body, client => client.CrashReportAsync(new CrashReportParameters { Message = "m" }));
 
         Assert.Equal((expected, expectedCode, expectedError), (response.ResponseStatus, response.StatusCode, response.Error));
+    }
+
+    [Fact]
+    public async Task WrappedCollectionKeepsItsItems()
+    {
+        var response = await Answered(200, "{\"collection\":[{\"id\":\"monthly\",\"days\":30}]}", client => client.GetProductListAsync(new AuthorizedRequest("token")));
+
+        Assert.Equal(ResponseStatus.Ok, response.ResponseStatus);
+        Assert.Equal("monthly", Assert.Single(response.Collection).Id);
     }
 
     [Fact]
