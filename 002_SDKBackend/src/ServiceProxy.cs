@@ -107,7 +107,7 @@ public abstract class ServiceProxy
 
         // Malformed JSON makes JsonDocument.Parse throw; only objects and arrays are accepted, and
         // any other root such as a string or number yields an Error response.
-        var doc = JsonDocument.Parse(responseString);
+        using var doc = JsonDocument.Parse(responseString);
         CollectionResponse<T>? collectionResponse = null;
 
         switch (doc.RootElement.ValueKind)
