@@ -15,15 +15,18 @@ public abstract class WeirdPipe
         this.logger = logger;
 
         Security = new PipeSecurity();
-        var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+        using var identity = WindowsIdentity.GetCurrent();
         var local = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
 
         // Grant the current owner (or local system) all rights
-        var serviceRule = new PipeAccessRule(WindowsIdentity.GetCurrent().Owner ?? local, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
+        var serviceRule = new PipeAccessRule(identity.Owner ?? local, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
 
-        var everyoneRule = new PipeAccessRule(everyone, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow);
+        // Only the pipe's clients may read and write: the signed-in users when the service runs as
+        // local system, else the user of this process
+        var client = identity.IsSystem ? new SecurityIdentifier(WellKnownSidType.InteractiveSid, null) : identity.User ?? local;
+        var clientRule = new PipeAccessRule(client, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow);
         Security.AddAccessRule(serviceRule);
-        Security.AddAccessRule(everyoneRule);
+        Security.AddAccessRule(clientRule);
     }
 
     public string PipeName { get; private set; } = string.Empty;
