@@ -44,7 +44,8 @@ internal sealed class CyreTroTunnel : ITunnel
     /// </summary>
     private bool disconnectedDoubleCheck;
     /// <summary>
-    /// Once true, SetState ignores every later change, so the state after a forced stop stays Disconnected.
+    /// Once true, SetState ignores every later change but Disconnected, so the state after a forced stop
+    /// stays Disconnected.
     /// </summary>
     private bool forceStop;
     private ConnectionState state;
@@ -219,8 +220,8 @@ internal sealed class CyreTroTunnel : ITunnel
                     SetState(ConnectionState.Disconnecting);
                 }
 
-                // Must be set before the forced branch's SetState(Disconnected); once true, SetState drops
-                // every later change, including that one.
+                // Once true, SetState drops every later change but Disconnected, so the forced branch
+                // still ends in Disconnected and later helper states cannot leave it.
                 forceStop = force;
                 DefaultResponse? stopResult = null;
                 try
@@ -398,8 +399,9 @@ internal sealed class CyreTroTunnel : ITunnel
 
     private void SetState(ConnectionState newState)
     {
-        // Repeated values are not forwarded to the proxy, so listeners see only real changes.
-        if (forceStop || state == newState)
+        // After a forced stop only Disconnected gets through. Repeated values are not forwarded to
+        // the proxy, so listeners see only real changes.
+        if (forceStop && newState != ConnectionState.Disconnected || state == newState)
         {
             return;
         }
