@@ -89,6 +89,10 @@ internal sealed class CyreTroTunnel : ITunnel
         {
             logger.LogInformation($"[{nameof(CyreTroTunnel)}.{nameof(StartVpn)}] is called.");
 
+            // A previous forced stop would otherwise make SetState drop Connecting and Connected
+            // for this session.
+            forceStop = false;
+
             // The returned process id is reported only when a node connects; every failure path
             // reports 0.
             var processId = service.StartIfNecessary();
