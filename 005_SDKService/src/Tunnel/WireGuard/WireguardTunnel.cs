@@ -163,6 +163,9 @@ internal sealed class WireguardTunnel : ITunnel
                             // the loop keeps polling.
                             sw.Stop();
                             await StopVpn(true).ConfigureAwait(false);
+                            // The forced stop ends only this node; the next node's Connecting and
+                            // Connected must get through SetState again.
+                            this.forceStop = false;
                         }
 
                         await Task.Delay(100).ConfigureAwait(false);
