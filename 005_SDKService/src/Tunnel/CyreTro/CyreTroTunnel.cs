@@ -90,8 +90,10 @@ internal sealed class CyreTroTunnel : ITunnel
             logger.LogInformation($"[{nameof(CyreTroTunnel)}.{nameof(StartVpn)}] is called.");
 
             // A previous forced stop would otherwise make SetState drop Connecting and Connected
-            // for this session.
+            // for this session, and a previous session's last DISCONNECTED would count as the first
+            // of two in this one.
             forceStop = false;
+            disconnectedDoubleCheck = false;
 
             // The returned process id is reported only when a node connects; every failure path
             // reports 0.
