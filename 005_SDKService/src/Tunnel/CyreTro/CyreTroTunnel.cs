@@ -171,9 +171,10 @@ internal sealed class CyreTroTunnel : ITunnel
                 }
 
                 // A failure with no status ends the attempt at once without trying the remaining
-                // nodes or stopping the tunnel.
+                // nodes; the tunnel is stopped as when every node fails.
                 if (connectResult.Status is null)
                 {
+                    await StopVpn(false).ConfigureAwait(false);
                     return new VpnProcessLaunchResult(false, 0);
                 }
             }
