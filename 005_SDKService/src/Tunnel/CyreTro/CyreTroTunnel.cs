@@ -379,7 +379,9 @@ internal sealed class CyreTroTunnel : ITunnel
 
     private void StateTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
     {
-        if (pipe is null)
+        // Read once, because the event thread or a stop may clear the field while this tick runs.
+        var commandPipe = pipe;
+        if (commandPipe is null)
         {
             return;
         }
@@ -393,7 +395,7 @@ internal sealed class CyreTroTunnel : ITunnel
             return;
         }
 
-        var status = pipe.GetStatusAsync().GetAwaiter().GetResult();
+        var status = commandPipe.GetStatusAsync().GetAwaiter().GetResult();
         if (status.Rx != null && status.Tx != null)
         {
             tunnelNotificationProxy.SetTraffic(status.Rx.Value, status.Tx.Value);
