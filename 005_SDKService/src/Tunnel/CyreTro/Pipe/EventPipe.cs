@@ -34,6 +34,13 @@ internal sealed class EventPipe : IDisposable
 
     public void Dispose()
     {
+        // Ends the worker's loop without waiting for it as Stop does, because the owner may
+        // dispose from a MessageReceived handler on the worker itself.
+        if (!cancellationTokenSource.IsCancellationRequested)
+        {
+            cancellationTokenSource.Cancel();
+        }
+
         workerCompleted.Dispose();
         cancellationTokenSource.Dispose();
         worker?.Dispose();
