@@ -44,7 +44,8 @@ internal sealed class CyreTroTunnel : ITunnel
     /// </summary>
     private bool disconnectedDoubleCheck;
     /// <summary>
-    /// Once true, SetState ignores every later change, so the state after a forced stop stays Disconnected.
+    /// Once true, SetState ignores every later change but Disconnected, so the state after a forced stop
+    /// stays Disconnected.
     /// </summary>
     private bool forceStop;
     private ConnectionState state;
@@ -87,6 +88,12 @@ internal sealed class CyreTroTunnel : ITunnel
         try
         {
             logger.LogInformation($"[{nameof(CyreTroTunnel)}.{nameof(StartVpn)}] is called.");
+
+            // A previous forced stop would otherwise make SetState drop Connecting and Connected
+            // for this session, and a previous session's last DISCONNECTED would count as the first
+            // of two in this one.
+            forceStop = false;
+            disconnectedDoubleCheck = false;
 
             // The returned process id is reported only when a node connects; every failure path
             // reports 0.
@@ -164,9 +171,10 @@ internal sealed class CyreTroTunnel : ITunnel
                 }
 
                 // A failure with no status ends the attempt at once without trying the remaining
-                // nodes or stopping the tunnel.
+                // nodes; the tunnel is stopped as when every node fails.
                 if (connectResult.Status is null)
                 {
+                    await StopVpn(false).ConfigureAwait(false);
                     return new VpnProcessLaunchResult(false, 0);
                 }
             }
@@ -219,8 +227,8 @@ internal sealed class CyreTroTunnel : ITunnel
                     SetState(ConnectionState.Disconnecting);
                 }
 
-                // Must be set before the forced branch's SetState(Disconnected); once true, SetState drops
-                // every later change, including that one.
+                // Once true, SetState drops every later change but Disconnected, so the forced branch
+                // still ends in Disconnected and later helper states cannot leave it.
                 forceStop = force;
                 DefaultResponse? stopResult = null;
                 try
@@ -371,7 +379,9 @@ internal sealed class CyreTroTunnel : ITunnel
 
     private void StateTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
     {
-        if (pipe is null)
+        // Read once, because the event thread or a stop may clear the field while this tick runs.
+        var commandPipe = pipe;
+        if (commandPipe is null)
         {
             return;
         }
@@ -385,7 +395,7 @@ internal sealed class CyreTroTunnel : ITunnel
             return;
         }
 
-        var status = pipe.GetStatusAsync().GetAwaiter().GetResult();
+        var status = commandPipe.GetStatusAsync().GetAwaiter().GetResult();
         if (status.Rx != null && status.Tx != null)
         {
             tunnelNotificationProxy.SetTraffic(status.Rx.Value, status.Tx.Value);
@@ -398,8 +408,9 @@ internal sealed class CyreTroTunnel : ITunnel
 
     private void SetState(ConnectionState newState)
     {
-        // Repeated values are not forwarded to the proxy, so listeners see only real changes.
-        if (forceStop || state == newState)
+        // After a forced stop only Disconnected gets through. Repeated values are not forwarded to
+        // the proxy, so listeners see only real changes.
+        if (forceStop && newState != ConnectionState.Disconnected || state == newState)
         {
             return;
         }
