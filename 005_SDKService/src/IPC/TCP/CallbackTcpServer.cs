@@ -176,7 +176,7 @@ internal sealed class CallbackTcpServer : IDisposable
                                         // The handler detaches itself so each wait completes at
                                         // most once.
                                         this.MessageAdded -= messageAdded;
-                                        tcs.SetResult();
+                                        _ = tcs.TrySetResult();
                                     };
                                     this.MessageAdded += messageAdded;
 
@@ -222,6 +222,9 @@ internal sealed class CallbackTcpServer : IDisposable
                                 }
                                 finally
                                 {
+                                    // A wait that ends by timeout, disconnect or stop leaves no
+                                    // handler behind for a later Send.
+                                    this.MessageAdded -= messageAdded;
                                     tokenRegistration.Unregister();
                                 }
                             }
