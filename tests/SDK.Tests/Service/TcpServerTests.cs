@@ -1,8 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using SDK.Core.IPC;
 using SDK.Core.IPC.Events;
+using SDK.Core.IPC.Providers;
 using SDK.Core.IPC.Requests;
 using SDK.Service.IPC.TCP;
 using Xunit;
@@ -40,6 +42,37 @@ public class TcpServerTests
                 await Task.Delay(50);
             }
         }
+    }
+
+    private static bool CanListenOn(int port)
+    {
+        try
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            listener.Stop();
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+    }
+
+    [Fact]
+    public async Task CommandServerStopFreesItsPort()
+    {
+        var port = FreePort();
+        var server = new TcpServer(new ControllerProvider(new ServiceCollection().BuildServiceProvider()), NullLogger<TcpServer>.Instance);
+        server.Start(port);
+        (await ConnectTo(port)).Dispose();
+
+        server.Stop();
+
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(2);
+        while (!CanListenOn(port) && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+        Assert.True(CanListenOn(port));
     }
 
     [Fact]

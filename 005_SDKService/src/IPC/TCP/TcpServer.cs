@@ -86,16 +86,17 @@ internal sealed class TcpServer : IDisposable
                         {
                             this.logger.LogDebug("Awaiting connection");
                             // If no client connects within an hour, the accept is cancelled and
-                            // the listener is recreated.
-                            using (var inactivityToken = new CancellationTokenSource(TimeSpan.FromHours(1)))
+                            // the listener is recreated; a stop of the server cancels it at once.
+                            using (var inactivityToken = CancellationTokenSource.CreateLinkedTokenSource(token))
                             {
+                                inactivityToken.CancelAfter(TimeSpan.FromHours(1));
                                 TcpClient tcpClient;
                                 try
                                 {
                                     var client = await listener.AcceptTcpClientAsync(inactivityToken.Token).ConfigureAwait(false);
                                     tcpClient = client;
                                 }
-                                catch (TaskCanceledException)
+                                catch (OperationCanceledException)
                                 {
                                     this.logger.LogDebug("Inactivity for 1 hour, recreate listener.");
                                     break;
