@@ -185,7 +185,7 @@ internal sealed class CallbackPipe : WeirdPipe, IDisposable
                                             messageAdded = (sender, e) =>
                                                            {
                                                                this.MessageAdded -= messageAdded;
-                                                               taskCompletionSource.SetResult();
+                                                               taskCompletionSource.TrySetResult();
                                                            };
 
                                             this.MessageAdded += messageAdded;
@@ -236,13 +236,15 @@ internal sealed class CallbackPipe : WeirdPipe, IDisposable
                                             else
                                             {
                                                 // A message was already queued, so the handler is
-                                                // removed at once; otherwise it would stay attached
-                                                // and fire on a later Send.
+                                                // removed at once.
                                                 this.MessageAdded -= messageAdded;
                                             }
                                         }
                                         finally
                                         {
+                                            // A wait that ends by timeout, disconnect or stop
+                                            // leaves no handler behind for a later Send.
+                                            this.MessageAdded -= messageAdded;
                                             registration.Unregister();
                                         }
                                     }
