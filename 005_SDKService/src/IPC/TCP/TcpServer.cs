@@ -37,7 +37,10 @@ internal sealed class TcpServer : IDisposable
         this.cancelationTokenSource?.Cancel();
         try
         {
-            Task.WaitAll(this.clientTasks.ToArray());
+            Task[] tasks;
+            lock (this.clientTasks)
+                tasks = this.clientTasks.ToArray();
+            Task.WaitAll(tasks);
         }
         catch
         {
@@ -46,7 +49,8 @@ internal sealed class TcpServer : IDisposable
 
         // Unlike the callback server, the task set is cleared here so a later Start begins with
         // none.
-        this.clientTasks.Clear();
+        lock (this.clientTasks)
+            this.clientTasks.Clear();
         this.cancelationTokenSource?.Dispose();
         this.cancelationTokenSource = null;
     }
@@ -107,8 +111,11 @@ internal sealed class TcpServer : IDisposable
 
                                 // Finished client tasks are pruned before each new one is added to
                                 // keep the set small.
-                                _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsFaulted || p.IsCanceled);
-                                _ = this.clientTasks.Add(Task.Run(() => this.ExecuteClient(tcpClient, token)));
+                                lock (this.clientTasks)
+                                {
+                                    _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsFaulted || p.IsCanceled);
+                                    _ = this.clientTasks.Add(Task.Run(() => this.ExecuteClient(tcpClient, token)));
+                                }
                             }
                         }
                     }
@@ -136,7 +143,8 @@ internal sealed class TcpServer : IDisposable
 
     private async Task ExecuteClient(TcpClient tcpClient, CancellationToken token)
     {
-        _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsCanceled || p.IsFaulted);
+        lock (this.clientTasks)
+            _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsCanceled || p.IsFaulted);
 
         using (tcpClient)
         {
