@@ -44,7 +44,10 @@ internal sealed class CallbackTcpServer : IDisposable
         {
             // Waits for client loops to end after cancellation; any exception from them is
             // swallowed so disposal always completes.
-            Task.WaitAll(this.clientTasks.ToArray());
+            Task[] tasks;
+            lock (this.clientTasks)
+                tasks = this.clientTasks.ToArray();
+            Task.WaitAll(tasks);
         }
         catch
         {
@@ -105,7 +108,8 @@ internal sealed class CallbackTcpServer : IDisposable
 
                         // Client loops run detached; they are kept in the set only so Dispose can
                         // wait for them.
-                        _ = this.clientTasks.Add(Task.Run(() => this.ExecuteClient(tcpClient, token)));
+                        lock (this.clientTasks)
+                            _ = this.clientTasks.Add(Task.Run(() => this.ExecuteClient(tcpClient, token)));
                     }
                     catch (Exception exception)
                     {
@@ -136,7 +140,8 @@ internal sealed class CallbackTcpServer : IDisposable
     private async Task ExecuteClient(TcpClient tcpClient, CancellationToken token)
     {
         // Prunes finished client tasks so the set does not grow with every reconnect.
-        _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsCanceled || p.IsFaulted);
+        lock (this.clientTasks)
+            _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsCanceled || p.IsFaulted);
 
         using (tcpClient)
         {
