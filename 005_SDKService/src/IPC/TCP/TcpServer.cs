@@ -37,7 +37,10 @@ internal sealed class TcpServer : IDisposable
         this.cancelationTokenSource?.Cancel();
         try
         {
-            Task.WaitAll(this.clientTasks.ToArray());
+            Task[] tasks;
+            lock (this.clientTasks)
+                tasks = this.clientTasks.ToArray();
+            Task.WaitAll(tasks);
         }
         catch
         {
@@ -46,7 +49,8 @@ internal sealed class TcpServer : IDisposable
 
         // Unlike the callback server, the task set is cleared here so a later Start begins with
         // none.
-        this.clientTasks.Clear();
+        lock (this.clientTasks)
+            this.clientTasks.Clear();
         this.cancelationTokenSource?.Dispose();
         this.cancelationTokenSource = null;
     }
@@ -86,16 +90,17 @@ internal sealed class TcpServer : IDisposable
                         {
                             this.logger.LogDebug("Awaiting connection");
                             // If no client connects within an hour, the accept is cancelled and
-                            // the listener is recreated.
-                            using (var inactivityToken = new CancellationTokenSource(TimeSpan.FromHours(1)))
+                            // the listener is recreated; a stop of the server cancels it at once.
+                            using (var inactivityToken = CancellationTokenSource.CreateLinkedTokenSource(token))
                             {
+                                inactivityToken.CancelAfter(TimeSpan.FromHours(1));
                                 TcpClient tcpClient;
                                 try
                                 {
                                     var client = await listener.AcceptTcpClientAsync(inactivityToken.Token).ConfigureAwait(false);
                                     tcpClient = client;
                                 }
-                                catch (TaskCanceledException)
+                                catch (OperationCanceledException)
                                 {
                                     this.logger.LogDebug("Inactivity for 1 hour, recreate listener.");
                                     break;
@@ -106,8 +111,11 @@ internal sealed class TcpServer : IDisposable
 
                                 // Finished client tasks are pruned before each new one is added to
                                 // keep the set small.
-                                _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsFaulted || p.IsCanceled);
-                                _ = this.clientTasks.Add(Task.Run(() => this.ExecuteClient(tcpClient, token)));
+                                lock (this.clientTasks)
+                                {
+                                    _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsFaulted || p.IsCanceled);
+                                    _ = this.clientTasks.Add(Task.Run(() => this.ExecuteClient(tcpClient, token)));
+                                }
                             }
                         }
                     }
@@ -135,7 +143,8 @@ internal sealed class TcpServer : IDisposable
 
     private async Task ExecuteClient(TcpClient tcpClient, CancellationToken token)
     {
-        _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsCanceled || p.IsFaulted);
+        lock (this.clientTasks)
+            _ = this.clientTasks.RemoveWhere(p => p.IsCompleted || p.IsCanceled || p.IsFaulted);
 
         using (tcpClient)
         {
