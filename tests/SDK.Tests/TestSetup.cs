@@ -16,10 +16,18 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void PointBackendAtLoopback()
     {
+        Environment.SetEnvironmentVariable("PRIBELIO_BACKEND_ADDRESS", $"http://127.0.0.1:{FreePort()}/");
+    }
+
+    /// <summary>
+    /// A loopback port that was free a moment ago.
+    /// </summary>
+    internal static int FreePort()
+    {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Environment.SetEnvironmentVariable("PRIBELIO_BACKEND_ADDRESS", $"http://127.0.0.1:{port}/");
+        return port;
     }
 }

@@ -14,21 +14,12 @@ namespace SDK.Tests.Backend;
 /// </summary>
 public class ResponseParserTests
 {
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>
     /// Runs the call against a listener that answers its one request with the status and body.
     /// </summary>
     private static async Task<T> Answered<T>(int status, string body, Func<ClientService, Task<T>> call)
     {
-        var address = $"http://127.0.0.1:{FreePort()}/";
+        var address = $"http://127.0.0.1:{TestSetup.FreePort()}/";
         using var listener = new HttpListener();
         listener.Prefixes.Add(address);
         listener.Start();
@@ -68,7 +59,7 @@ public class ResponseParserTests
     [Fact]
     public async Task TransportFailureGivesSocketCode()
     {
-        var client = new ClientService($"http://127.0.0.1:{FreePort()}/", "1.0.0");
+        var client = new ClientService($"http://127.0.0.1:{TestSetup.FreePort()}/", "1.0.0");
 
         var response = await client.TokenAsync(new TokenParameters("me@example.com", "refresh"));
 

@@ -16,15 +16,6 @@ namespace SDK.Tests.Service;
 /// </summary>
 public class TcpServerTests
 {
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     private static async Task<TcpClient> ConnectTo(int port)
     {
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(5);
@@ -62,7 +53,7 @@ public class TcpServerTests
     [Fact]
     public async Task CommandServerStopFreesItsPort()
     {
-        var port = FreePort();
+        var port = TestSetup.FreePort();
         var server = new TcpServer(new ControllerProvider(new ServiceCollection().BuildServiceProvider()), NullLogger<TcpServer>.Instance);
         server.Start(port);
         (await ConnectTo(port)).Dispose();
@@ -78,7 +69,7 @@ public class TcpServerTests
     [Fact]
     public async Task CallbackServerTakesASendAfterStopWhileAClientWaits()
     {
-        var port = FreePort();
+        var port = TestSetup.FreePort();
         var server = new CallbackTcpServer(NullLogger<CallbackTcpServer>.Instance);
         server.Start(port);
         using var client = await ConnectTo(port);
