@@ -233,17 +233,12 @@ internal sealed class CallbackPipe : WeirdPipe, IDisposable
                                                     }
                                                 }
                                             }
-                                            else
-                                            {
-                                                // A message was already queued, so the handler is
-                                                // removed at once.
-                                                this.MessageAdded -= messageAdded;
-                                            }
                                         }
                                         finally
                                         {
-                                            // A wait that ends by timeout, disconnect or stop
-                                            // leaves no handler behind for a later Send.
+                                            // Whether a message was already queued or the wait
+                                            // ended by timeout, disconnect or stop, no handler is
+                                            // left behind for a later Send.
                                             this.MessageAdded -= messageAdded;
                                             registration.Unregister();
                                         }

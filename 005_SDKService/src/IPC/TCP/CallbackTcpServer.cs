@@ -222,13 +222,12 @@ internal sealed class CallbackTcpServer : IDisposable
                                             }
                                         }
                                     }
-                                    else
-                                        this.MessageAdded -= messageAdded;
                                 }
                                 finally
                                 {
-                                    // A wait that ends by timeout, disconnect or stop leaves no
-                                    // handler behind for a later Send.
+                                    // Whether a message was already queued or the wait ended by
+                                    // timeout, disconnect or stop, no handler is left behind for a
+                                    // later Send.
                                     this.MessageAdded -= messageAdded;
                                     tokenRegistration.Unregister();
                                 }
