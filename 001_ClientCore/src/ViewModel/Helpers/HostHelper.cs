@@ -40,7 +40,6 @@ namespace Client.Core.ViewModel.Helpers
         internal static string ServiceLogFilePath { get; }
 
         private static string ArchiveDir { get; }
-        private static IHostBuilder? hostBuilder;
         private static Action<IServiceCollection>? singletons;
 
         /// <summary>
@@ -52,8 +51,7 @@ namespace Client.Core.ViewModel.Helpers
             LogFilePath = Path.GetFullPath(Path.Combine(GlobalSettings.ProgramDataDirectoryPath, "Logs", GlobalSettings.AppName + ".log"));
             ServiceLogFilePath = Path.GetFullPath(Path.Combine(GlobalSettings.ProgramDataDirectoryPath, "Logs", GlobalSettings.AppName + ".Service.log"));
             ArchiveDir = Path.GetFullPath(Path.Combine(GlobalSettings.ProgramDataDirectoryPath, "Logs", "Archive"));
-            hostBuilder = CreateHostBuilder();
-            Host = hostBuilder.Build();
+            Host = CreateHostBuilder().Build();
             // The logger can only be made after the host, and its NLog setup, is built.
             var logger = Host.Services.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(HostHelper));
 
@@ -75,8 +73,7 @@ namespace Client.Core.ViewModel.Helpers
         public static void RegisterSigletone<T>(T instance) where T : class
         {
             singletons += services => services.AddSingleton(instance);
-            hostBuilder = CreateHostBuilder().ConfigureServices(singletons);
-            Host = hostBuilder.Build();
+            Host = CreateHostBuilder().ConfigureServices(singletons).Build();
         }
 
         public static void RegisterControl<T>(string key) where T : Control
