@@ -28,6 +28,7 @@ public sealed class ServiceFixture : IDisposable
         Backend = BackendStandIn.Start(GlobalSettings.BackendAddress);
         Service = SDK.Service.Program.CreateHost(Array.Empty<string>());
         Service.Start();
+        WaitForCommandPort();
     }
 
     public WebApplication Backend { get; set; }
@@ -35,6 +36,18 @@ public sealed class ServiceFixture : IDisposable
     public IHost Service { get; }
 
     public static ConnectConfiguration Configuration { get; } = new("wireguard", "cyretro", "1.0.0", Guid.NewGuid());
+
+    /// <summary>
+    /// The command server listens a moment after the host has started: the tests begin once it
+    /// answers a handshake, or after a bounded wait.
+    /// </summary>
+    private static void WaitForCommandPort()
+    {
+        using var probe = new TcpVpnClient(NullLogger<TcpVpnClient>.Instance);
+        var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(30);
+        while (probe.Handshake().ResponseResult != ResponseResult.SUCCESS && DateTime.UtcNow < deadline)
+            Thread.Sleep(100);
+    }
 
     public void Dispose()
     {
