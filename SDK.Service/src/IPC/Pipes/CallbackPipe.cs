@@ -14,7 +14,7 @@ using SDK.Core.IPC.Responses;
 namespace SDK.Service.IPC.Pipes;
 
 /// <inheritdoc />
-internal sealed class CallbackPipe : WeirdPipe, IDisposable
+internal sealed class CallbackPipe : PipeServerBase, IDisposable
 {
     private const int FailCountLimit = 3;
     private const int HandshakeInterval = 500;

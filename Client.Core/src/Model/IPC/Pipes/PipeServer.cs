@@ -12,7 +12,7 @@ namespace Client.Core.Model.IPC.Pipes
     using SDK.Core.IPC.Providers;
 
     /// <summary>A pipe network server</summary>
-    internal sealed class PipeServer : WeirdPipe, IDisposable
+    internal sealed class PipeServer : PipeServerBase, IDisposable
     {
         private readonly ControllerProvider controllerProvider;
         private readonly ILogger<PipeServer> logger;

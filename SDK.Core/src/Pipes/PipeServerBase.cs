@@ -4,13 +4,13 @@ using Microsoft.Extensions.Logging;
 
 namespace SDK.Core.IPC.Pipes;
 
-public abstract class WeirdPipe
+public abstract class PipeServerBase
 {
     protected const int BUFFERSIZE = 1024;
 
-    private readonly ILogger<WeirdPipe> logger;
+    private readonly ILogger<PipeServerBase> logger;
 
-    protected WeirdPipe(ILogger<WeirdPipe> logger)
+    protected PipeServerBase(ILogger<PipeServerBase> logger)
     {
         this.logger = logger;
 
@@ -54,7 +54,7 @@ public abstract class WeirdPipe
         }
         catch (IOException e)
         {
-            logger.LogWarning(e, "[WeirdPipe.Restart] Cannot restart the pipe \"{PipeName}\"", PipeName);
+            logger.LogWarning(e, "[PipeServerBase.Restart] Cannot restart the pipe \"{PipeName}\"", PipeName);
 
             try
             {
@@ -63,7 +63,7 @@ public abstract class WeirdPipe
             }
             catch (IOException ex)
             {
-                logger.LogWarning(ex, "[WeirdPipe.Restart] Cannot restart the pipe \"{PipeName}\"", PipeName);
+                logger.LogWarning(ex, "[PipeServerBase.Restart] Cannot restart the pipe \"{PipeName}\"", PipeName);
             }
         }
     }
