@@ -17,7 +17,7 @@ public static class CoreExtensions
     /// <summary>
     /// Gives the local Users group full control of the file or folder (Windows only).
     /// </summary>
-    public static void GrantPrmittionsForAllUsers(this FileSystemInfo info)
+    public static void GrantPermissionsForAllUsers(this FileSystemInfo info)
     {
         if (!OperatingSystem.IsWindows() || !info.Exists)
             return;

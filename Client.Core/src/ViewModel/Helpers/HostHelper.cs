@@ -56,11 +56,11 @@ namespace Client.Core.ViewModel.Helpers
             var logger = Host.Services.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(HostHelper));
 
             //file settings
-            new DirectoryInfo(Path.GetDirectoryName(LogFilePath)!).GrantPrmittionsForAllUsers();
+            new DirectoryInfo(Path.GetDirectoryName(LogFilePath)!).GrantPermissionsForAllUsers();
             // The archive folder and log file are created by GetNlogConfig while the host is
             // built, so this step comes after Build.
-            new DirectoryInfo(ArchiveDir).GrantPrmittionsForAllUsers();
-            new FileInfo(LogFilePath).GrantPrmittionsForAllUsers();
+            new DirectoryInfo(ArchiveDir).GrantPermissionsForAllUsers();
+            new FileInfo(LogFilePath).GrantPermissionsForAllUsers();
 
             logger.LogInformation("Reset log files and folders permittion to inherited");
         }
