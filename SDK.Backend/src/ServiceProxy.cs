@@ -81,8 +81,7 @@ public abstract class ServiceProxy
 
         if (response == null)
         {
-            T? defaultResponse = new T {ResponseStatus = ResponseStatus.Error};
-            return defaultResponse;
+            return new T {ResponseStatus = ResponseStatus.Error};
         }
 
         // The body is parsed before the status is checked so error payloads from the backend are
@@ -164,8 +163,7 @@ public abstract class ServiceProxy
 
         if (response == null)
         {
-            TResponse? defaultResponse = new() {ResponseStatus = ResponseStatus.Error};
-            return defaultResponse;
+            return new() {ResponseStatus = ResponseStatus.Error};
         }
 
         // The status is set before items are added, so an error reply with an array body still
@@ -196,16 +194,14 @@ public abstract class ServiceProxy
         // shortcut ignores the HTTP status code.
         if (!IsJSON(responseString) && responseString == "\"OK\"")
         {
-            T? defaultResponse = new() {ResponseStatus = ResponseStatus.Ok};
-            return defaultResponse;
+            return new() {ResponseStatus = ResponseStatus.Ok};
         }
 
         T? response = JsonConvert.DeserializeObject<T>(responseString);
 
         if (response == null)
         {
-            T? defaultResponse = new() {ResponseStatus = ResponseStatus.Error};
-            return defaultResponse;
+            return new() {ResponseStatus = ResponseStatus.Error};
         }
 
         if (httpResponseMessage.StatusCode != HttpStatusCode.OK)
