@@ -25,7 +25,7 @@ namespace PribeLio
         /// Used both as the mutex name in Run and as the single-instance key, so every copy of the
         /// app must use the same value.
         /// </summary>
-        private const string InstaceID = "87011216-354F-4136-9456-BFBFC9B1A602";
+        private const string InstanceID = "87011216-354F-4136-9456-BFBFC9B1A602";
         /// <summary>
         /// Milliseconds to wait after launching a new main instance, before trying its pipe.
         /// </summary>
@@ -208,7 +208,7 @@ namespace PribeLio
                 }
 
                 Environment.CurrentDirectory = Path.GetDirectoryName(Environment.ProcessPath)!;
-                ApplicationRunner.RunSingleInstance(InstaceID);
+                ApplicationRunner.RunSingleInstance(InstanceID);
                 base.OnStartup(e);
                 mainWindow = new MainWindow();
                 mainWindow.Show();
@@ -248,7 +248,7 @@ namespace PribeLio
         /// </summary>
         private void Run(StartupEventArgs e, ILogger logger)
         {
-            using (var mutex = new Mutex(false, InstaceID))
+            using (var mutex = new Mutex(false, InstanceID))
             {
                 // Getting the mutex at once means no copy is running. It is released first so the
                 // new process can take it, then a new copy is started and given time to open its
@@ -304,7 +304,7 @@ namespace PribeLio
                 }
             }
 
-            ApplicationRunner.RunSingleInstance(InstaceID);
+            ApplicationRunner.RunSingleInstance(InstanceID);
             Dispatcher.Invoke(Shutdown);
 
         }
