@@ -64,13 +64,13 @@ namespace PribeLio
             var newDictionaries = new List<ResourceDictionary>();
             foreach (var dict in Resources.MergedDictionaries)
             {
-                var oldDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[oldTheme.Key];
-                var newDictionaryDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[newTheme.Key];
+                var oldThemeDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[oldTheme.Key];
+                var newThemeDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[newTheme.Key];
 
-                var oldDictionary = oldDictionaries.Select((p, i) => new { Item = p, Index = i }).FirstOrDefault(p => p.Item.Source == dict.Source);
+                var oldDictionary = oldThemeDictionaries.Select((p, i) => new { Item = p, Index = i }).FirstOrDefault(p => p.Item.Source == dict.Source);
                 if (oldDictionary?.Item != null)
                 {
-                    newDictionaries.Add(newDictionaryDictionaries[oldDictionary.Index]);
+                    newDictionaries.Add(newThemeDictionaries[oldDictionary.Index]);
                     continue;
                 }
 
