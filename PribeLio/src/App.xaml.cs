@@ -147,19 +147,19 @@ namespace PribeLio
                                     // The empty "URL Protocol" value is what makes Windows treat
                                     // this key as a link protocol.
                                     key.SetValue("URL Protocol", string.Empty);
-                                    using (var deepLink = key.OpenSubKey("DefaultIcon\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
+                                    using (var iconKey = key.OpenSubKey("DefaultIcon\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
                                         key.CreateSubKey("DefaultIcon\\", RegistryKeyPermissionCheck.ReadWriteSubTree))
                                     {
-                                        deepLink?.SetValue(string.Empty, System.Windows.Forms.Application.ExecutablePath);
+                                        iconKey?.SetValue(string.Empty, System.Windows.Forms.Application.ExecutablePath);
                                     }
 
-                                    using (var deepLink = key.OpenSubKey("Shell\\Open\\Command\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
+                                    using (var commandKey = key.OpenSubKey("Shell\\Open\\Command\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
                                         key.CreateSubKey("Shell\\Open\\Command\\", RegistryKeyPermissionCheck.ReadWriteSubTree))
                                     {
                                         // The shell launches the app with the "--" switch and the
                                         // link as the second argument, which is the two-argument
                                         // form Run expects.
-                                        deepLink?.SetValue(string.Empty, $"\"{System.Windows.Forms.Application.ExecutablePath}\" -- \"%1\"");
+                                        commandKey?.SetValue(string.Empty, $"\"{System.Windows.Forms.Application.ExecutablePath}\" -- \"%1\"");
                                     }
                                 }
                             }
