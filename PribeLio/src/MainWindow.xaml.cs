@@ -31,14 +31,14 @@ namespace PribeLio
             DataContext = viewModel = HostHelper.Host.Services.GetRequiredService<MainViewModel>();
 
             // The VPN page exists only after loading. While loading, the handler is attached later
-            // by ContextPropertyChanged.
+            // by PagesScreenPropertyChanged.
             if (!viewModel.LoadScreen.IsLoading)
             {
                 viewModel.PagesScreen.Vpn.PropertyChanged += VpnPropertyChanged;
             }
             else
             {
-                viewModel.PagesScreen.PropertyChanged += ContextPropertyChanged;
+                viewModel.PagesScreen.PropertyChanged += PagesScreenPropertyChanged;
             }
             InitializeComponent();
 
@@ -103,7 +103,7 @@ namespace PribeLio
                     trayIcon.Visible = false;
                     trayIcon.Dispose();
 
-                    viewModel.PagesScreen.PropertyChanged -= ContextPropertyChanged;
+                    viewModel.PagesScreen.PropertyChanged -= PagesScreenPropertyChanged;
                     if (viewModel.PagesScreen.Vpn != null)
                     {
                         viewModel.PagesScreen.Vpn.PropertyChanged -= VpnPropertyChanged;
@@ -132,7 +132,7 @@ namespace PribeLio
             base.OnStateChanged(e);
         }
 
-        private void ContextPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void PagesScreenPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(viewModel.PagesScreen.Vpn) && viewModel.PagesScreen.Vpn != null)
             {
