@@ -25,7 +25,7 @@ namespace PribeLio
         /// Used both as the mutex name in Run and as the single-instance key, so every copy of the
         /// app must use the same value.
         /// </summary>
-        private const string InstaceID = "87011216-354F-4136-9456-BFBFC9B1A602";
+        private const string InstanceID = "87011216-354F-4136-9456-BFBFC9B1A602";
         /// <summary>
         /// Milliseconds to wait after launching a new main instance, before trying its pipe.
         /// </summary>
@@ -64,13 +64,13 @@ namespace PribeLio
             var newDictionaries = new List<ResourceDictionary>();
             foreach (var dict in Resources.MergedDictionaries)
             {
-                var oldDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[oldTheme.Key];
-                var newDictionaryDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[newTheme.Key];
+                var oldThemeDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[oldTheme.Key];
+                var newThemeDictionaries = PribeLio.Resources.Styles.Themes.ThemeHelper.Dictionaries[newTheme.Key];
 
-                var oldDictionary = oldDictionaries.Select((p, i) => new { Item = p, Index = i }).FirstOrDefault(p => p.Item.Source == dict.Source);
+                var oldDictionary = oldThemeDictionaries.Select((p, i) => new { Item = p, Index = i }).FirstOrDefault(p => p.Item.Source == dict.Source);
                 if (oldDictionary?.Item != null)
                 {
-                    newDictionaries.Add(newDictionaryDictionaries[oldDictionary.Index]);
+                    newDictionaries.Add(newThemeDictionaries[oldDictionary.Index]);
                     continue;
                 }
 
@@ -147,19 +147,19 @@ namespace PribeLio
                                     // The empty "URL Protocol" value is what makes Windows treat
                                     // this key as a link protocol.
                                     key.SetValue("URL Protocol", string.Empty);
-                                    using (var deepLink = key.OpenSubKey("DefaultIcon\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
+                                    using (var iconKey = key.OpenSubKey("DefaultIcon\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
                                         key.CreateSubKey("DefaultIcon\\", RegistryKeyPermissionCheck.ReadWriteSubTree))
                                     {
-                                        deepLink?.SetValue(string.Empty, System.Windows.Forms.Application.ExecutablePath);
+                                        iconKey?.SetValue(string.Empty, System.Windows.Forms.Application.ExecutablePath);
                                     }
 
-                                    using (var deepLink = key.OpenSubKey("Shell\\Open\\Command\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
+                                    using (var commandKey = key.OpenSubKey("Shell\\Open\\Command\\", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
                                         key.CreateSubKey("Shell\\Open\\Command\\", RegistryKeyPermissionCheck.ReadWriteSubTree))
                                     {
                                         // The shell launches the app with the "--" switch and the
                                         // link as the second argument, which is the two-argument
                                         // form Run expects.
-                                        deepLink?.SetValue(string.Empty, $"\"{System.Windows.Forms.Application.ExecutablePath}\" -- \"%1\"");
+                                        commandKey?.SetValue(string.Empty, $"\"{System.Windows.Forms.Application.ExecutablePath}\" -- \"%1\"");
                                     }
                                 }
                             }
@@ -208,7 +208,7 @@ namespace PribeLio
                 }
 
                 Environment.CurrentDirectory = Path.GetDirectoryName(Environment.ProcessPath)!;
-                ApplicationRunner.RunSingleInstance(InstaceID);
+                ApplicationRunner.RunSingleInstance(InstanceID);
                 base.OnStartup(e);
                 mainWindow = new MainWindow();
                 mainWindow.Show();
@@ -248,7 +248,7 @@ namespace PribeLio
         /// </summary>
         private void Run(StartupEventArgs e, ILogger logger)
         {
-            using (var mutex = new Mutex(false, InstaceID))
+            using (var mutex = new Mutex(false, InstanceID))
             {
                 // Getting the mutex at once means no copy is running. It is released first so the
                 // new process can take it, then a new copy is started and given time to open its
@@ -304,7 +304,7 @@ namespace PribeLio
                 }
             }
 
-            ApplicationRunner.RunSingleInstance(InstaceID);
+            ApplicationRunner.RunSingleInstance(InstanceID);
             Dispatcher.Invoke(Shutdown);
 
         }
