@@ -24,7 +24,7 @@ internal sealed class TunnelProvider : IDisposable
 
     private readonly ILogger<TunnelProvider> logger;
     private readonly TokenStorage tokenStorage;
-    private readonly IServiceProvider serviceProvide;
+    private readonly IServiceProvider serviceProvider;
     private readonly TunnelNotificationProxy tunnelNotificationProxy;
     private readonly Timer checkTunnelStartedTimer;
     private readonly Timer checkTunnelStoppedTimer;
@@ -32,7 +32,7 @@ internal sealed class TunnelProvider : IDisposable
     private ITunnel? tunnel;
 
     public TunnelProvider(
-        IServiceProvider serviceProvide,
+        IServiceProvider serviceProvider,
         TunnelNotificationProxy tunnelNotificationProxy,
         TokenStorage tokenStorage,
         ILogger<TunnelProvider> logger)
@@ -40,7 +40,7 @@ internal sealed class TunnelProvider : IDisposable
         this.logger = logger;
         this.tokenStorage = tokenStorage;
         this.tokenStorage.SignedOut += TokenStorageSignedOut;
-        this.serviceProvide = serviceProvide;
+        this.serviceProvider = serviceProvider;
         this.tunnelNotificationProxy = tunnelNotificationProxy;
         // Timers start disarmed. Each Change call arms them once, because the period is always
         // Infinite.
@@ -109,7 +109,7 @@ internal sealed class TunnelProvider : IDisposable
 
         // The tunnel is assigned before StartVpn so that state events and watchdog callbacks
         // already see it.
-        this.tunnel = this.serviceProvide.GetRequiredService<T>();
+        this.tunnel = this.serviceProvider.GetRequiredService<T>();
         var result = await this.tunnel.StartVpn(request).ConfigureAwait(false);
 
         // Register a timer to check tunnel start.

@@ -178,13 +178,13 @@ internal sealed class TcpServer : IDisposable
                 // pair uses a fresh messenger.
                 while (tcpClient.Connected && !token.IsCancellationRequested)
                     using (tcpClient.GetStream())
-                    using (var messendger = new TcpClientMessenger(tcpClient, this.logger))
+                    using (var messenger = new TcpClientMessenger(tcpClient, this.logger))
                     {
                         try
                         {
                             try
                             {
-                                var request = await messendger.Read(token).ConfigureAwait(false);
+                                var request = await messenger.Read(token).ConfigureAwait(false);
 
                                 // A null response means nothing is written back for this request.
                                 var response = this.controllerProvider.Execute(request.ToString());
@@ -193,7 +193,7 @@ internal sealed class TcpServer : IDisposable
                                 {
                                     this.logger.LogDebug($"[{nameof(TcpServer)}.{nameof(this.Execute)}] Sending: \r\n{response}");
 
-                                    await messendger.Write(response).ConfigureAwait(false);
+                                    await messenger.Write(response).ConfigureAwait(false);
                                     // Only a successful write resets the failure count; a request
                                     // without a response leaves it unchanged.
                                     failCount = 0;
@@ -249,7 +249,7 @@ internal sealed class TcpServer : IDisposable
                             {
                                 // The client is sent a failure response in place of a result; only
                                 // a failed write of that response counts toward the limit.
-                                await messendger.Write(JsonMessageConverter.SerializeObject(RootResponse.Failure(exception1.Message))).ConfigureAwait(false);
+                                await messenger.Write(JsonMessageConverter.SerializeObject(RootResponse.Failure(exception1.Message))).ConfigureAwait(false);
                             }
                             catch (Exception writeException)
                             {

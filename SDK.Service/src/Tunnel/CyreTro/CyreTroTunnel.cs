@@ -113,7 +113,7 @@ internal sealed class CyreTroTunnel : ITunnel
                 EnableProxifier = true
             };
             var configResult = await pipe.ConfigureAsync(configRequest).ConfigureAwait(false);
-            if (!configResult.IsSuccsessful)
+            if (!configResult.IsSuccessful)
             {
                 // The exception is thrown and caught at once only so that LogCritical gets an
                 // exception with its stack trace.
@@ -147,7 +147,7 @@ internal sealed class CyreTroTunnel : ITunnel
                 };
 
                 connectResult = await pipe.ConnectAsync(connectRequest).ConfigureAwait(false);
-                if (connectResult.IsSuccsessful)
+                if (connectResult.IsSuccessful)
                 {
                     // The timer feeds helper states into EventReceived, which moves the proxy
                     // state to Connected or Disconnected and ends the wait below.
@@ -248,7 +248,7 @@ internal sealed class CyreTroTunnel : ITunnel
                         // On success the state is left as Disconnecting here; the finally block at
                         // the end moves it to Disconnected.
                         stopResult = await pipe.DisconnectAsync().ConfigureAwait(false);
-                        if (!stopResult.IsSuccsessful)
+                        if (!stopResult.IsSuccessful)
                         {
                             try
                             {

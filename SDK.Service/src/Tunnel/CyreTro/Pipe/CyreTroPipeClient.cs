@@ -55,9 +55,9 @@ internal sealed class CyreTroPipeClient : PipeMessenger<NamedPipeClientStream>
         Stream.Close();
     }
 
-    public async Task<TMessage> Read<TMessage>(CancellationToken toekn = default) where TMessage : RootMessage, new()
+    public async Task<TMessage> Read<TMessage>(CancellationToken token = default) where TMessage : RootMessage, new()
     {
-        var message = await Read(toekn).ConfigureAwait(false);
+        var message = await Read(token).ConfigureAwait(false);
         TMessage request;
         try
         {

@@ -29,7 +29,7 @@ namespace SDK.Service.Tunnel.CyreTro.Pipe.Responses {
         /// therefore still counts as unsuccessful.
         /// </summary>
         [JsonIgnore]
-        public bool IsSuccsessful => Status == nameof(CyreTroStatus.OK);
+        public bool IsSuccessful => Status == nameof(CyreTroStatus.OK);
 
         
         // METHODS
@@ -62,8 +62,8 @@ namespace SDK.Service.Tunnel.CyreTro.Pipe.Responses {
             builder.Append(Status);
             builder.Append($", {nameof(StatusCode)} = ");
             builder.Append(StatusCode);
-            builder.Append($", {nameof(IsSuccsessful)} = ");
-            builder.Append(IsSuccsessful);
+            builder.Append($", {nameof(IsSuccessful)} = ");
+            builder.Append(IsSuccessful);
             return true;
         }
     }
