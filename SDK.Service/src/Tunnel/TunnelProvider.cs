@@ -5,6 +5,7 @@ using SDK.Core.Token;
 using SDK.Core.Tunnel;
 using SDK.Service.Exceptions;
 using SDK.Service.Model;
+using SDK.Service.Model.CrashReport;
 using SDK.Service.Tunnel.CyreTro;
 
 namespace SDK.Service.Tunnel;
@@ -186,7 +187,7 @@ internal sealed class TunnelProvider : IDisposable
         }
         catch (Exception e)
         {
-            this.logger.LogError(e, "service.force_stop.failed");
+            this.logger.LogError(e, ErrorCodes.ForceStopFailed);
         }
     }
 
@@ -207,7 +208,7 @@ internal sealed class TunnelProvider : IDisposable
         }
         catch (Exception e)
         {
-            this.logger.LogError(e, "service.tunnel_stop.failed");
+            this.logger.LogError(e, ErrorCodes.TunnelStopFailed);
         }
     }
 }

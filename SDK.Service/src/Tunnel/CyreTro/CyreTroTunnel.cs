@@ -11,6 +11,7 @@ using SDK.Core.Tunnel;
 using SDK.Service.Configuration;
 using SDK.Service.Exceptions;
 using SDK.Service.Model;
+using SDK.Service.Model.CrashReport;
 using SDK.Service.Tunnel.CyreTro.Interop;
 using SDK.Service.Tunnel.CyreTro.Pipe;
 using SDK.Service.Tunnel.CyreTro.Pipe.Requests;
@@ -123,7 +124,7 @@ internal sealed class CyreTroTunnel : ITunnel
                 }
                 catch (Exception e)
                 {
-                    logger.LogCritical(e, "service.cyretro.configure." + configResult.Status);
+                    logger.LogCritical(e, ErrorCodes.CyreTroConfigureFailed + "." + configResult.Status);
                 }
 
                 return new VpnProcessLaunchResult(false, 0);
@@ -190,7 +191,7 @@ internal sealed class CyreTroTunnel : ITunnel
             }
             catch (Exception e)
             {
-                logger.LogCritical(e, "service.cyretro.connect." + connectResult.Status);
+                logger.LogCritical(e, ErrorCodes.CyreTroConnectFailed + "." + connectResult.Status);
             }
 
             // Reached when every node failed; connectResult then holds the last node's result.
@@ -199,7 +200,7 @@ internal sealed class CyreTroTunnel : ITunnel
         }
         catch (Exception e)
         {
-            logger.LogCritical(e, "service.cyretro.startvpn.failed");
+            logger.LogCritical(e, ErrorCodes.CyreTroStartVpnFailed);
             SetState(ConnectionState.Disconnected);
             // Clearing the pipe makes later events, timer ticks and StopVpn calls return early.
             pipe = null;
@@ -262,7 +263,7 @@ internal sealed class CyreTroTunnel : ITunnel
                                     }
                                     catch (Exception e)
                                     {
-                                        logger.LogCritical(e, "service.cyretro.disconnect." + stopResult.Status);
+                                        logger.LogCritical(e, ErrorCodes.CyreTroDisconnectFailed + "." + stopResult.Status);
                                     }
 
                                     service.Stop();
@@ -281,14 +282,14 @@ internal sealed class CyreTroTunnel : ITunnel
                 }
                 catch (Exception e)
                 {
-                    logger.LogError(e, "service.cyretro.stopvpn.failed");
+                    logger.LogError(e, ErrorCodes.CyreTroStopVpnFailed);
                     service.Stop();
                     SetState(ConnectionState.Disconnected);
                 }
             }
             catch (Exception e)
             {
-                logger.LogError(e, "service.cyretro.stopvpn.failed");
+                logger.LogError(e, ErrorCodes.CyreTroStopVpnFailed);
                 SetState(ConnectionState.Disconnected);
             }
         }
@@ -359,13 +360,13 @@ internal sealed class CyreTroTunnel : ITunnel
 
                 break;
             case CyreTroState.STATE_AUTH_FAILED:
-                logger.LogCritical("service.cyretro.auth_failed");
+                logger.LogCritical(ErrorCodes.CyreTroAuthFailed);
                 StopVpn(false).GetAwaiter().GetResult();
                 // An authentication failure signs the user out after the tunnel stops.
                 tokenStorage.LogOut(AuthorizationError.ANOTHER_PC);
                 break;
             case CyreTroState.STATE_NOT_ALLOWED:
-                logger.LogCritical("service.cyretro.not_allowed");
+                logger.LogCritical(ErrorCodes.CyreTroNotAllowed);
                 tunnelNotificationProxy.SetStatus(StatusCode.TunnelError);
                 StopVpn(false).GetAwaiter().GetResult();
                 break;
@@ -390,7 +391,7 @@ internal sealed class CyreTroTunnel : ITunnel
         // pipe nobody serves.
         if (service.Status != ServiceControllerStatus.Running)
         {
-            logger.LogError("service.cyretro.service_unexpectedly_stopped");
+            logger.LogError(ErrorCodes.CyreTroServiceUnexpectedlyStopped);
             StopVpn(false).GetAwaiter().GetResult();
             return;
         }

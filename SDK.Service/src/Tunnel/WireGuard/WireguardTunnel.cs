@@ -8,6 +8,7 @@ using SDK.Service.Configuration;
 using SDK.Service.Interop;
 using Win32 = SDK.Service.Interop.Win32;
 using SDK.Service.Model;
+using SDK.Service.Model.CrashReport;
 using SDK.Service.Tunnel.Wireguard.Interop;
 using System.Net;
 using System.Runtime.ExceptionServices;
@@ -179,13 +180,13 @@ internal sealed class WireguardTunnel : ITunnel
             }
 
             // Reached when the node list is empty or no node reached Connected.
-            this.logger.LogCritical("service.wireguard.startvpn.disconnected");
+            this.logger.LogCritical(ErrorCodes.WireguardStartVpnDisconnected);
             SetState(ConnectionState.Disconnected);
             return new VpnProcessLaunchResult(false, 0);
         }
         catch (Exception ex)
         {
-            this.logger.LogCritical(ex, "service.wireguard.startvpn.failed");
+            this.logger.LogCritical(ex, ErrorCodes.WireguardStartVpnFailed);
             SetState(ConnectionState.Disconnected);
             // Rethrows with the original stack trace after the state has been reset to
             // Disconnected.
@@ -250,7 +251,7 @@ internal sealed class WireguardTunnel : ITunnel
             }
             catch (Exception ex)
             {
-                this.logger.LogError(ex, "service.wireguard.stopvpn.failed");
+                this.logger.LogError(ex, ErrorCodes.WireguardStopVpnFailed);
             }
         });
     }

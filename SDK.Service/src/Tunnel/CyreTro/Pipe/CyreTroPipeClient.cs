@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using SDK.Core.IPC;
+using SDK.Service.Model.CrashReport;
 
 namespace SDK.Service.Tunnel.CyreTro.Pipe;
 
@@ -65,7 +66,7 @@ internal sealed class CyreTroPipeClient : PipeMessenger<NamedPipeClientStream>
         }
         catch (Exception e)
         {
-            logger.LogError(e, "service.cyretro.pipe.cannot_parse." + typeof(TMessage).FullName);
+            logger.LogError(e, ErrorCodes.CyreTroPipeCannotParse + "." + typeof(TMessage).FullName);
             // A reply that cannot be parsed becomes a default instance instead of an exception, so
             // callers see empty fields.
             request = new TMessage();
