@@ -101,9 +101,9 @@ namespace SDK.Service.IPC.Providers
             // state event, so clients clear their counters instead of keeping the last figures.
             if (e.ConnectionState != ConnectionState.Connected)
             {
-                var evt2 = new RootEvent();
-                evt2.Assign("TrafficChangedEvent", new TrafficChangedEvent(0, 0));
-                callbackPipe.Send(evt2);
+                var trafficEvt = new RootEvent();
+                trafficEvt.Assign("TrafficChangedEvent", new TrafficChangedEvent(0, 0));
+                callbackPipe.Send(trafficEvt);
             }
         }
 

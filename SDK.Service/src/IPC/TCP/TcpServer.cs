@@ -213,11 +213,11 @@ internal sealed class TcpServer : IDisposable
                                 // Unwraps nested AggregateExceptions and rethrows the innermost
                                 // one with its original stack, so the outer catches can match its
                                 // real type.
-                                Exception exception1 = ex;
+                                Exception innermost = ex;
 
-                                while (exception1 is AggregateException) exception1 = exception1.InnerException;
+                                while (innermost is AggregateException) innermost = innermost.InnerException;
 
-                                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception1).Throw();
+                                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(innermost).Throw();
                             }
                         }
                         catch (ObjectDisposedException ex)
@@ -239,17 +239,17 @@ internal sealed class TcpServer : IDisposable
                         }
                         catch (Exception ex)
                         {
-                            var exception1 = ex;
+                            var unwrapped = ex;
                             // Only one level of wrapping is removed so the client receives the
                             // underlying error message.
-                            if (exception1 is TargetInvocationException or AggregateException) exception1 = exception1.InnerException;
-                            this.logger.LogError(exception1, $"[{nameof(TcpServer)}.{nameof(this.Execute)}] {exception1.Message}");
+                            if (unwrapped is TargetInvocationException or AggregateException) unwrapped = unwrapped.InnerException;
+                            this.logger.LogError(unwrapped, $"[{nameof(TcpServer)}.{nameof(this.Execute)}] {unwrapped.Message}");
 
                             try
                             {
                                 // The client is sent a failure response in place of a result; only
                                 // a failed write of that response counts toward the limit.
-                                await messenger.Write(JsonMessageConverter.SerializeObject(RootResponse.Failure(exception1.Message))).ConfigureAwait(false);
+                                await messenger.Write(JsonMessageConverter.SerializeObject(RootResponse.Failure(unwrapped.Message))).ConfigureAwait(false);
                             }
                             catch (Exception writeException)
                             {

@@ -134,10 +134,10 @@ internal sealed class CyreTroTunnel : ITunnel
             // Stays null only when NodeAddresses is empty, which the check after the loop turns
             // into InvalidOperationException.
             DefaultResponse? connectResult = null;
-            foreach (var tmp in request.NodeAddresses)
+            foreach (var nodeAddress in request.NodeAddresses)
             {
                 SetState(ConnectionState.Connecting);
-                var uri = new Uri(tmp);
+                var uri = new Uri(nodeAddress);
                 // Only the host of each node address is kept; scheme, port and path are replaced
                 // by the fixed wss endpoint.
                 var serverUrl = $"wss://{uri.Host}/cyretro/v0";

@@ -60,7 +60,7 @@ internal static class Service
         // "Office$tunnel".
         WireguardServiceName = realName.Replace(" ", "$", StringComparison.InvariantCulture);
         // Double-null-terminated dependency list, so the service starts only after Nsi and TcpIp.
-        const string depS = "Nsi\0TcpIp\0";
+        const string dependencies = "Nsi\0TcpIp\0";
 
         var scmHndl = UnsafeNativeMethods.OpenSCManager(null, null, ScmAccessRights.AllAccess);
         if (scmHndl == IntPtr.Zero)
@@ -99,7 +99,7 @@ internal static class Service
                     lpPath,
                     null,
                     IntPtr.Zero,
-                    depS,
+                    dependencies,
                     null,
                     null);
             }
@@ -296,14 +296,14 @@ internal static class Service
             }
 
             UnsafeNativeMethods.ControlService(service, ServiceControl.Stop, ref status);
-            var timeout1 = 0;
+            var stopTimeout = 0;
             while (waitForStop
-                && timeout1 < 180
+                && stopTimeout < 180
                 && UnsafeNativeMethods.QueryServiceStatus(service, ref status)
                 && status.DWCurrentState != ServiceState.Stopped)
             {
                 Thread.Sleep(1000);
-                timeout1++;
+                stopTimeout++;
             }
         }
 
