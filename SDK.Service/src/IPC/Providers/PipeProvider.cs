@@ -16,16 +16,16 @@ namespace SDK.Service.IPC.Providers
     /// </summary>
     internal sealed class PipeProvider : IDisposable
     {
-        private readonly TcpServer pipeServer;
-        private readonly CallbackTcpServer callbackPipe;
+        private readonly TcpServer commandServer;
+        private readonly CallbackTcpServer callbackServer;
         private readonly TunnelNotificationProxy tunnelNotificationProxy;
         private bool disposedValue;
         private TokenStorage? tokenStorage;
 
         public PipeProvider(IServiceProvider serviceProvider)
         {
-            pipeServer = serviceProvider.GetRequiredService<TcpServer>();
-            callbackPipe = serviceProvider.GetRequiredService<CallbackTcpServer>();
+            commandServer = serviceProvider.GetRequiredService<TcpServer>();
+            callbackServer = serviceProvider.GetRequiredService<CallbackTcpServer>();
             tunnelNotificationProxy = serviceProvider.GetRequiredService<TunnelNotificationProxy>();
 
             // Subscribed at construction, so tunnel events are forwarded whether or not Start has
@@ -53,14 +53,14 @@ namespace SDK.Service.IPC.Providers
 
         internal void Start()
         {
-            pipeServer.Start(GlobalSettings.CommandPort);
-            callbackPipe.Start(GlobalSettings.CallbacksPort);
+            commandServer.Start(GlobalSettings.CommandPort);
+            callbackServer.Start(GlobalSettings.CallbacksPort);
         }
 
         internal void Stop()
         {
-            pipeServer.Stop();
-            callbackPipe.Stop();
+            commandServer.Stop();
+            callbackServer.Stop();
         }
 
         private void RegisterNotificationProxy()
@@ -77,7 +77,7 @@ namespace SDK.Service.IPC.Providers
             // Exception may be null, in which case the event carries a null message and stack
             // trace.
             evt.Assign("CrashReportEvent", new CrashReportEvent(e.Level, e.ErrorCode, e.Exception?.Message, e.Exception?.StackTrace));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
         }
 
         private void DeRegisterNotificationProxy()
@@ -95,7 +95,7 @@ namespace SDK.Service.IPC.Providers
         {
             var evt = new RootEvent();
             evt.Assign("ConnectionStateChangedEvent", new ConnectionStateChangedEvent(e.ConnectionState));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
 
             // Any state other than Connected is followed by a zero traffic event, sent after the
             // state event, so clients clear their counters instead of keeping the last figures.
@@ -103,7 +103,7 @@ namespace SDK.Service.IPC.Providers
             {
                 var trafficEvt = new RootEvent();
                 trafficEvt.Assign("TrafficChangedEvent", new TrafficChangedEvent(0, 0));
-                callbackPipe.Send(trafficEvt);
+                callbackServer.Send(trafficEvt);
             }
         }
 
@@ -118,35 +118,35 @@ namespace SDK.Service.IPC.Providers
 
             var evt = new RootEvent();
             evt.Assign("TrafficChangedEvent", new TrafficChangedEvent(e.RX, e.TX));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
         }
 
         private void TunnelErrorOccured(object? sender, ErrorOccuredEventArgs e)
         {
             var evt = new RootEvent();
             evt.Assign("ErrorOccuredEvent", new ErrorOccuredEvent(e.Status));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
         }
 
         private void AccessTokenUpdated(object? sender, UpdateAccessTokenEventArgs e)
         {
             var evt = new RootEvent();
             evt.Assign("UpdateAccessTokenEvent", new UpdateAccessTokenEvent(e.Result));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
         }
 
         private void SignedOut(object? sender, SignOutEventArgs e)
         {
             var evt = new RootEvent();
             evt.Assign("SignOutEvent", new SignOutEvent(e.Reason));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
         }
 
         private void SocketErrorOccured(object? sender, SocketErrorEventArgs e)
         {
             var evt = new RootEvent();
             evt.Assign("InternetConnectionErrorEvent", new InternetConnectionErrorEvent(e.SocketError));
-            callbackPipe.Send(evt);
+            callbackServer.Send(evt);
         }
 
         private void Dispose(bool disposing)
@@ -160,8 +160,8 @@ namespace SDK.Service.IPC.Providers
                     // here on no longer reach Send on a disposed callback server.
                     DeRegisterNotificationProxy();
                     DeRegisterTokenStorage();
-                    pipeServer.Dispose();
-                    callbackPipe.Dispose();
+                    commandServer.Dispose();
+                    callbackServer.Dispose();
                 }
                 
                 disposedValue = true;

@@ -49,20 +49,20 @@ namespace SDK.Service.Tunnel.WireGuard
             return configPath;
         }
 
-        private static string BuildConfig(WireGuardConnectionInfo request, Keypair keys, bool killswitch)
+        private static string BuildConfig(WireGuardConnectionInfo connInfo, Keypair keys, bool killswitch)
         {
-            var dns = BuildCollection(request.DNS);
+            var dns = BuildCollection(connInfo.DNS);
             var allowedIps = DefaultAllowedIPs;
 
             return Template
                 .Replace("{privateKey}", keys.Private, StringComparison.Ordinal)
-                .Replace("{address}", request.TunnelIPv4, StringComparison.Ordinal)
+                .Replace("{address}", connInfo.TunnelIPv4, StringComparison.Ordinal)
                 .Replace("{dns}", dns, StringComparison.Ordinal)
-                .Replace("{publicKey}", request.ServerPublicKey, StringComparison.Ordinal)
+                .Replace("{publicKey}", connInfo.ServerPublicKey, StringComparison.Ordinal)
                 .Replace("{allowedIps}", killswitch ? KillswitchAllowedIPs : allowedIps, StringComparison.Ordinal)
-                .Replace("{endpoint}", request.ServerIPv4, StringComparison.Ordinal)
-                .Replace("{port}", request.ServerPort.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
-                .Replace("{keepalive}", request.KeepAlive.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
+                .Replace("{endpoint}", connInfo.ServerIPv4, StringComparison.Ordinal)
+                .Replace("{port}", connInfo.ServerPort.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
+                .Replace("{keepalive}", connInfo.KeepAlive.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
                 ;
         }
 

@@ -143,10 +143,10 @@ internal sealed class WireguardTunnel : ITunnel
                 {
                     var connInfo = response.WireGuardConnectionInfo;
 
-                    string wireguardConfig = this.wireGuardConfigTemplater.Build(connInfo, keys, request.Killswitch);
+                    string configPath = this.wireGuardConfigTemplater.Build(connInfo, keys, request.Killswitch);
                     this.processId = Wireguard.Interop.Service.Add(
                         this.configuration.WireGuardBinPath,
-                        wireguardConfig,
+                        configPath,
                         GlobalSettings.WireguardServiceName);
 
                     ConfigurePingTimer(connInfo, request);

@@ -54,11 +54,11 @@ internal static class Service
         ConfigPath = configPath;
         // Both paths are quoted so that paths containing spaces stay one argument each.
         var lpPath = $"\"{wireguardLocation}\" \"{ConfigPath}\"";
-        var realName = $"{tunnelName} tunnel";
+        var displayName = $"{tunnelName} tunnel";
         var description = $"{tunnelName} tunnel";
         // Example: tunnelName "Office" gives display name "Office tunnel" and service name
         // "Office$tunnel".
-        WireguardServiceName = realName.Replace(" ", "$", StringComparison.InvariantCulture);
+        WireguardServiceName = displayName.Replace(" ", "$", StringComparison.InvariantCulture);
         // Double-null-terminated dependency list, so the service starts only after Nsi and TcpIp.
         const string dependencies = "Nsi\0TcpIp\0";
 
@@ -91,7 +91,7 @@ internal static class Service
                 service = UnsafeNativeMethods.CreateService(
                     scmHndl,
                     WireguardServiceName,
-                    realName,
+                    displayName,
                     ServiceAccessRights.AllAccess,
                     ServiceType.Win32OwnProcess,
                     ServiceStartType.Demand,
@@ -112,8 +112,8 @@ internal static class Service
             try
             {
                 // Unrestricted SID type gives the service its own service SID.
-                var triggers = ServiceSidType.Unrestricted;
-                if (!UnsafeNativeMethods.ChangeServiceConfig2(service, ServiceConfigType.SidInfo, ref triggers))
+                var sidType = ServiceSidType.Unrestricted;
+                if (!UnsafeNativeMethods.ChangeServiceConfig2(service, ServiceConfigType.SidInfo, ref sidType))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
