@@ -97,8 +97,7 @@ internal sealed class TcpServer : IDisposable
                                 TcpClient tcpClient;
                                 try
                                 {
-                                    var client = await listener.AcceptTcpClientAsync(inactivityToken.Token).ConfigureAwait(false);
-                                    tcpClient = client;
+                                    tcpClient = await listener.AcceptTcpClientAsync(inactivityToken.Token).ConfigureAwait(false);
                                 }
                                 catch (OperationCanceledException)
                                 {

@@ -52,14 +52,13 @@ namespace SDK.Service.Tunnel.WireGuard
         private static string BuildConfig(WireGuardConnectionInfo connInfo, Keypair keys, bool killswitch)
         {
             var dns = BuildCollection(connInfo.DNS);
-            var allowedIps = DefaultAllowedIPs;
 
             return Template
                 .Replace("{privateKey}", keys.Private, StringComparison.Ordinal)
                 .Replace("{address}", connInfo.TunnelIPv4, StringComparison.Ordinal)
                 .Replace("{dns}", dns, StringComparison.Ordinal)
                 .Replace("{publicKey}", connInfo.ServerPublicKey, StringComparison.Ordinal)
-                .Replace("{allowedIps}", killswitch ? KillswitchAllowedIPs : allowedIps, StringComparison.Ordinal)
+                .Replace("{allowedIps}", killswitch ? KillswitchAllowedIPs : DefaultAllowedIPs, StringComparison.Ordinal)
                 .Replace("{endpoint}", connInfo.ServerIPv4, StringComparison.Ordinal)
                 .Replace("{port}", connInfo.ServerPort.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
                 .Replace("{keepalive}", connInfo.KeepAlive.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)

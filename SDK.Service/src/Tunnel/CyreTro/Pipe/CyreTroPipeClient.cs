@@ -78,7 +78,6 @@ internal sealed class CyreTroPipeClient : PipeMessenger<NamedPipeClientStream>
     public Task Write(RootMessage rootMessage)
     {
         // Each message is one JSON object ending in a newline.
-        var message = JsonMessageConverter.SerializeObject(rootMessage) + "\n";
-        return Write(message);
+        return Write(JsonMessageConverter.SerializeObject(rootMessage) + "\n");
     }
 }

@@ -48,8 +48,7 @@ internal static class Service
     /// </summary>
     internal static int Add(string wireguardLocation, string configPath, string tunnelName)
     {
-        var message = $"{nameof(Add)} is called. {nameof(wireguardLocation)}: {wireguardLocation}. {nameof(configPath)}: {configPath}. {nameof(tunnelName)}: {tunnelName}.";
-        Logger.Log(LogLevel.Info, message);
+        Logger.Log(LogLevel.Info, $"{nameof(Add)} is called. {nameof(wireguardLocation)}: {wireguardLocation}. {nameof(configPath)}: {configPath}. {nameof(tunnelName)}: {tunnelName}.");
 
         ConfigPath = configPath;
         // Both paths are quoted so that paths containing spaces stay one argument each.
@@ -144,8 +143,7 @@ internal static class Service
 
     internal static void Remove(bool waitForStop)
     {
-        var message = $"{nameof(Remove)} is called.";
-        Logger.Log(LogLevel.Info, message);
+        Logger.Log(LogLevel.Info, $"{nameof(Remove)} is called.");
 
         // A service that no longer exists is ignored, because the private Remove returns on a zero
         // handle.
