@@ -257,7 +257,7 @@ internal sealed class CallbackPipe : WeirdPipe, IDisposable
                                         {
                                             // Sends are serialised by the semaphore; it is
                                             // released only if it was actually taken.
-                                            isTaken = await this.semaphoreSlim.WaitAsync(-1).ConfigureAwait(false);
+                                            isTaken = await this.semaphoreSlim.WaitAsync(Timeout.Infinite).ConfigureAwait(false);
 
                                             if (this.pipeMessenger != null)
                                             {
