@@ -5,6 +5,7 @@ using SDK.Core.Token;
 using SDK.Core.Tunnel;
 using SDK.Service.Exceptions;
 using SDK.Service.Model;
+using SDK.Service.Model.CrashReport;
 using SDK.Service.Tunnel.CyreTro;
 
 namespace SDK.Service.Tunnel;
@@ -24,7 +25,7 @@ internal sealed class TunnelProvider : IDisposable
 
     private readonly ILogger<TunnelProvider> logger;
     private readonly TokenStorage tokenStorage;
-    private readonly IServiceProvider serviceProvide;
+    private readonly IServiceProvider serviceProvider;
     private readonly TunnelNotificationProxy tunnelNotificationProxy;
     private readonly Timer checkTunnelStartedTimer;
     private readonly Timer checkTunnelStoppedTimer;
@@ -32,7 +33,7 @@ internal sealed class TunnelProvider : IDisposable
     private ITunnel? tunnel;
 
     public TunnelProvider(
-        IServiceProvider serviceProvide,
+        IServiceProvider serviceProvider,
         TunnelNotificationProxy tunnelNotificationProxy,
         TokenStorage tokenStorage,
         ILogger<TunnelProvider> logger)
@@ -40,7 +41,7 @@ internal sealed class TunnelProvider : IDisposable
         this.logger = logger;
         this.tokenStorage = tokenStorage;
         this.tokenStorage.SignedOut += TokenStorageSignedOut;
-        this.serviceProvide = serviceProvide;
+        this.serviceProvider = serviceProvider;
         this.tunnelNotificationProxy = tunnelNotificationProxy;
         // Timers start disarmed. Each Change call arms them once, because the period is always
         // Infinite.
@@ -109,7 +110,7 @@ internal sealed class TunnelProvider : IDisposable
 
         // The tunnel is assigned before StartVpn so that state events and watchdog callbacks
         // already see it.
-        this.tunnel = this.serviceProvide.GetRequiredService<T>();
+        this.tunnel = this.serviceProvider.GetRequiredService<T>();
         var result = await this.tunnel.StartVpn(request).ConfigureAwait(false);
 
         // Register a timer to check tunnel start.
@@ -186,7 +187,7 @@ internal sealed class TunnelProvider : IDisposable
         }
         catch (Exception e)
         {
-            this.logger.LogError(e, "service.force_stop.failed");
+            this.logger.LogError(e, ErrorCodes.ForceStopFailed);
         }
     }
 
@@ -207,7 +208,7 @@ internal sealed class TunnelProvider : IDisposable
         }
         catch (Exception e)
         {
-            this.logger.LogError(e, "service.tunnel_stop.failed");
+            this.logger.LogError(e, ErrorCodes.TunnelStopFailed);
         }
     }
 }

@@ -97,8 +97,7 @@ internal sealed class TcpServer : IDisposable
                                 TcpClient tcpClient;
                                 try
                                 {
-                                    var client = await listener.AcceptTcpClientAsync(inactivityToken.Token).ConfigureAwait(false);
-                                    tcpClient = client;
+                                    tcpClient = await listener.AcceptTcpClientAsync(inactivityToken.Token).ConfigureAwait(false);
                                 }
                                 catch (OperationCanceledException)
                                 {
@@ -178,13 +177,13 @@ internal sealed class TcpServer : IDisposable
                 // pair uses a fresh messenger.
                 while (tcpClient.Connected && !token.IsCancellationRequested)
                     using (tcpClient.GetStream())
-                    using (var messendger = new TcpClientMessenger(tcpClient, this.logger))
+                    using (var messenger = new TcpClientMessenger(tcpClient, this.logger))
                     {
                         try
                         {
                             try
                             {
-                                var request = await messendger.Read(token).ConfigureAwait(false);
+                                var request = await messenger.Read(token).ConfigureAwait(false);
 
                                 // A null response means nothing is written back for this request.
                                 var response = this.controllerProvider.Execute(request.ToString());
@@ -193,7 +192,7 @@ internal sealed class TcpServer : IDisposable
                                 {
                                     this.logger.LogDebug($"[{nameof(TcpServer)}.{nameof(this.Execute)}] Sending: \r\n{response}");
 
-                                    await messendger.Write(response).ConfigureAwait(false);
+                                    await messenger.Write(response).ConfigureAwait(false);
                                     // Only a successful write resets the failure count; a request
                                     // without a response leaves it unchanged.
                                     failCount = 0;
@@ -213,11 +212,11 @@ internal sealed class TcpServer : IDisposable
                                 // Unwraps nested AggregateExceptions and rethrows the innermost
                                 // one with its original stack, so the outer catches can match its
                                 // real type.
-                                Exception exception1 = ex;
+                                Exception innermost = ex;
 
-                                while (exception1 is AggregateException) exception1 = exception1.InnerException;
+                                while (innermost is AggregateException) innermost = innermost.InnerException;
 
-                                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception1).Throw();
+                                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(innermost).Throw();
                             }
                         }
                         catch (ObjectDisposedException ex)
@@ -239,17 +238,17 @@ internal sealed class TcpServer : IDisposable
                         }
                         catch (Exception ex)
                         {
-                            var exception1 = ex;
+                            var unwrapped = ex;
                             // Only one level of wrapping is removed so the client receives the
                             // underlying error message.
-                            if (exception1 is TargetInvocationException or AggregateException) exception1 = exception1.InnerException;
-                            this.logger.LogError(exception1, $"[{nameof(TcpServer)}.{nameof(this.Execute)}] {exception1.Message}");
+                            if (unwrapped is TargetInvocationException or AggregateException) unwrapped = unwrapped.InnerException;
+                            this.logger.LogError(unwrapped, $"[{nameof(TcpServer)}.{nameof(this.Execute)}] {unwrapped.Message}");
 
                             try
                             {
                                 // The client is sent a failure response in place of a result; only
                                 // a failed write of that response counts toward the limit.
-                                await messendger.Write(JsonMessageConverter.SerializeObject(RootResponse.Failure(exception1.Message))).ConfigureAwait(false);
+                                await messenger.Write(JsonMessageConverter.SerializeObject(RootResponse.Failure(unwrapped.Message))).ConfigureAwait(false);
                             }
                             catch (Exception writeException)
                             {

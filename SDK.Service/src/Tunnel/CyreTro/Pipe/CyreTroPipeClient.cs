@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using SDK.Core.IPC;
+using SDK.Service.Model.CrashReport;
 
 namespace SDK.Service.Tunnel.CyreTro.Pipe;
 
@@ -55,9 +56,9 @@ internal sealed class CyreTroPipeClient : PipeMessenger<NamedPipeClientStream>
         Stream.Close();
     }
 
-    public async Task<TMessage> Read<TMessage>(CancellationToken toekn = default) where TMessage : RootMessage, new()
+    public async Task<TMessage> Read<TMessage>(CancellationToken token = default) where TMessage : RootMessage, new()
     {
-        var message = await Read(toekn).ConfigureAwait(false);
+        var message = await Read(token).ConfigureAwait(false);
         TMessage request;
         try
         {
@@ -65,7 +66,7 @@ internal sealed class CyreTroPipeClient : PipeMessenger<NamedPipeClientStream>
         }
         catch (Exception e)
         {
-            logger.LogError(e, "service.cyretro.pipe.cannot_parse." + typeof(TMessage).FullName);
+            logger.LogError(e, ErrorCodes.CyreTroPipeCannotParse + "." + typeof(TMessage).FullName);
             // A reply that cannot be parsed becomes a default instance instead of an exception, so
             // callers see empty fields.
             request = new TMessage();
@@ -77,7 +78,6 @@ internal sealed class CyreTroPipeClient : PipeMessenger<NamedPipeClientStream>
     public Task Write(RootMessage rootMessage)
     {
         // Each message is one JSON object ending in a newline.
-        var message = JsonMessageConverter.SerializeObject(rootMessage) + "\n";
-        return Write(message);
+        return Write(JsonMessageConverter.SerializeObject(rootMessage) + "\n");
     }
 }

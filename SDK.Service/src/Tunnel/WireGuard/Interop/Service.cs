@@ -48,19 +48,18 @@ internal static class Service
     /// </summary>
     internal static int Add(string wireguardLocation, string configPath, string tunnelName)
     {
-        var message = $"{nameof(Add)} is called. {nameof(wireguardLocation)}: {wireguardLocation}. {nameof(configPath)}: {configPath}. {nameof(tunnelName)}: {tunnelName}.";
-        Logger.Log(LogLevel.Info, message);
+        Logger.Log(LogLevel.Info, $"{nameof(Add)} is called. {nameof(wireguardLocation)}: {wireguardLocation}. {nameof(configPath)}: {configPath}. {nameof(tunnelName)}: {tunnelName}.");
 
         ConfigPath = configPath;
         // Both paths are quoted so that paths containing spaces stay one argument each.
         var lpPath = $"\"{wireguardLocation}\" \"{ConfigPath}\"";
-        var realName = $"{tunnelName} tunnel";
+        var displayName = $"{tunnelName} tunnel";
         var description = $"{tunnelName} tunnel";
         // Example: tunnelName "Office" gives display name "Office tunnel" and service name
         // "Office$tunnel".
-        WireguardServiceName = realName.Replace(" ", "$", StringComparison.InvariantCulture);
+        WireguardServiceName = displayName.Replace(" ", "$", StringComparison.InvariantCulture);
         // Double-null-terminated dependency list, so the service starts only after Nsi and TcpIp.
-        const string depS = "Nsi\0TcpIp\0";
+        const string dependencies = "Nsi\0TcpIp\0";
 
         var scmHndl = UnsafeNativeMethods.OpenSCManager(null, null, ScmAccessRights.AllAccess);
         if (scmHndl == IntPtr.Zero)
@@ -91,7 +90,7 @@ internal static class Service
                 service = UnsafeNativeMethods.CreateService(
                     scmHndl,
                     WireguardServiceName,
-                    realName,
+                    displayName,
                     ServiceAccessRights.AllAccess,
                     ServiceType.Win32OwnProcess,
                     ServiceStartType.Demand,
@@ -99,7 +98,7 @@ internal static class Service
                     lpPath,
                     null,
                     IntPtr.Zero,
-                    depS,
+                    dependencies,
                     null,
                     null);
             }
@@ -112,8 +111,8 @@ internal static class Service
             try
             {
                 // Unrestricted SID type gives the service its own service SID.
-                var triggers = ServiceSidType.Unrestricted;
-                if (!UnsafeNativeMethods.ChangeServiceConfig2(service, ServiceConfigType.SidInfo, ref triggers))
+                var sidType = ServiceSidType.Unrestricted;
+                if (!UnsafeNativeMethods.ChangeServiceConfig2(service, ServiceConfigType.SidInfo, ref sidType))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
@@ -144,8 +143,7 @@ internal static class Service
 
     internal static void Remove(bool waitForStop)
     {
-        var message = $"{nameof(Remove)} is called.";
-        Logger.Log(LogLevel.Info, message);
+        Logger.Log(LogLevel.Info, $"{nameof(Remove)} is called.");
 
         // A service that no longer exists is ignored, because the private Remove returns on a zero
         // handle.
@@ -296,14 +294,14 @@ internal static class Service
             }
 
             UnsafeNativeMethods.ControlService(service, ServiceControl.Stop, ref status);
-            var timeout1 = 0;
+            var stopTimeout = 0;
             while (waitForStop
-                && timeout1 < 180
+                && stopTimeout < 180
                 && UnsafeNativeMethods.QueryServiceStatus(service, ref status)
                 && status.DWCurrentState != ServiceState.Stopped)
             {
                 Thread.Sleep(1000);
-                timeout1++;
+                stopTimeout++;
             }
         }
 
