@@ -70,7 +70,7 @@ namespace Client.Core.ViewModel.Helpers
         /// stay with it. A host builder builds only once, so each call starts a new builder with
         /// every singleton registered so far.
         /// </summary>
-        public static void RegisterSigletone<T>(T instance) where T : class
+        public static void RegisterSingleton<T>(T instance) where T : class
         {
             singletons += services => services.AddSingleton(instance);
             Host = CreateHostBuilder().ConfigureServices(singletons).Build();
@@ -169,7 +169,7 @@ namespace Client.Core.ViewModel.Helpers
         {
             var level = NLog.LogLevel.Debug;
             var logFileName = Path.GetFileName(LogFilePath);
-            var config = LogManager.Configuration ?? CreatetNlogConfig();
+            var config = LogManager.Configuration ?? CreateNlogConfig();
             // The target is named after the log file; if it is already there, adding it again is
             // skipped when hosts are rebuilt.
             if (config.ConfiguredNamedTargets.Where(allTarget => allTarget.Name == logFileName).Any())
@@ -208,7 +208,7 @@ namespace Client.Core.ViewModel.Helpers
             return config;
         }
 
-        private static LoggingConfiguration CreatetNlogConfig()
+        private static LoggingConfiguration CreateNlogConfig()
         {
             var config = new LoggingConfiguration();
             // Registers NLog layout and target types from this assembly so configs can name them.
