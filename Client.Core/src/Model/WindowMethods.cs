@@ -50,7 +50,7 @@ internal static class WindowMethods
                 return true;
 
             // The extra character leaves room for the terminating null that GetWindowText writes.
-            var windowText = new StringBuilder((int)NativeMethods.GetWindowTextLength(hwnd) + 1);
+            var windowText = new StringBuilder(NativeMethods.GetWindowTextLength(hwnd) + 1);
             GetWindowText(hwnd, windowText, windowText.Capacity);
             var cls = className.ToString();
 

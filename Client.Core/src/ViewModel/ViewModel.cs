@@ -113,7 +113,7 @@ namespace Client.Core.ViewModel
             // HTTP status is only examined when the socket layer reports success. Any socket
             // failure raises InternetProblemOccured and returns the response without touching the
             // session.
-            if ((System.Net.Sockets.SocketError)response.SocketCode == SocketError.Success)
+            if (response.SocketCode == SocketError.Success)
             {
                 switch (response.StatusCode)
                 {
@@ -137,7 +137,7 @@ namespace Client.Core.ViewModel
                         // A second 401, or a 403 after the refresh, ends the session. A socket
                         // failure of the retry is raised as for the first attempt. Any other
                         // status from the retry is returned as-is.
-                        if ((System.Net.Sockets.SocketError)response.SocketCode != SocketError.Success)
+                        if (response.SocketCode != SocketError.Success)
                         {
                             InternetProblemOccured?.Invoke(null, new SocketErrorEventArgs(response.SocketCode));
                         }
