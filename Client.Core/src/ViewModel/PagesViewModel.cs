@@ -119,7 +119,7 @@ namespace Client.Core.ViewModel
 
             // The load screen reaches 33 percent before the VPN view model continues its own
             // initialization.
-            loadScreen.Percent = 33;
+            loadScreen.Percent = LoadScreenViewModel.LOADDATAPERCENT;
             Vpn.Initialize(loadScreen);
 
             loadScreen.Complete();

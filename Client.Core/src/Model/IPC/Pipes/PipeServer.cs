@@ -84,7 +84,7 @@ namespace Client.Core.Model.IPC.Pipes
             {
                 // One pipe instance is reused for every client in turn, in message mode with
                 // 1024-byte buffers and the access rules from the base class.
-                using (this.pipe = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 1024, 1024, this.Security))
+                using (this.pipe = NamedPipeServerStreamAcl.Create(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.Asynchronous, BUFFERSIZE, BUFFERSIZE, this.Security))
                 {
                     while (!token.IsCancellationRequested)
                     {
