@@ -172,55 +172,55 @@ namespace Client.Core.ViewModel
 
             try
             {
-                var development = new StringBuilder();
+                var errors = new StringBuilder();
                 if (subject == null)
                 {
-                    development.Append(LocalizedResources.GetString("Error.Feedback.SubjectEmpty"));
+                    errors.Append(LocalizedResources.GetString("Error.Feedback.SubjectEmpty"));
                 }
 
                 if (string.IsNullOrWhiteSpace(email))
                 {
-                    if (development.Length > 0)
+                    if (errors.Length > 0)
                     {
-                        development.Append(", ");
+                        errors.Append(", ");
                     }
-                    development.Append(LocalizedResources.GetString("Error.Feedback.EmailEmpty"));
+                    errors.Append(LocalizedResources.GetString("Error.Feedback.EmailEmpty"));
                 }
                 else if (!IsValidEmail(email))
                 {
-                    if (development.Length > 0)
+                    if (errors.Length > 0)
                     {
-                        development.Append(", ");
+                        errors.Append(", ");
                     }
 
-                    development.Append(LocalizedResources.GetString("Error.Feedback.EmailInvalid"));
+                    errors.Append(LocalizedResources.GetString("Error.Feedback.EmailInvalid"));
                 }
 
                 if (string.IsNullOrWhiteSpace(message))
                 {
-                    if (development.Length > 0)
+                    if (errors.Length > 0)
                     {
-                        development.Append(", ");
+                        errors.Append(", ");
                     }
-                    development.Append(LocalizedResources.GetString("Error.Feedback.MessageEmpty"));
+                    errors.Append(LocalizedResources.GetString("Error.Feedback.MessageEmpty"));
                 }
 
                 var filesValidator = new FilesValidator();
                 var validationResult = filesValidator.Validate(Files, System.Globalization.CultureInfo.InvariantCulture);
                 if (!validationResult.IsValid)
                 {
-                    if (development.Length > 0)
+                    if (errors.Length > 0)
                     {
-                        development.Append(", ");
+                        errors.Append(", ");
                     }
 
-                    development.Append(LocalizedResources.GetString(validationResult.ErrorContent.ToString()));
+                    errors.Append(LocalizedResources.GetString(validationResult.ErrorContent.ToString()));
                 }
 
-                if (development.Length > 0)
+                if (errors.Length > 0)
                 {
-                    development.Append('.');
-                    errorPage.ShowError(development.ToString(), false);
+                    errors.Append('.');
+                    errorPage.ShowError(errors.ToString(), false);
                 }
                 else
                 {
