@@ -45,8 +45,8 @@ internal sealed class LoginController : IController
                 {
                     using var mse = new MemoryStream(Base64UrlEncoder.DecodeBytes(request.Credentials));
                     using var gzs = new GZipStream(mse, CompressionMode.Decompress);
-                    using var texstream = new StreamReader(gzs);
-                    credentials = texstream.ReadToEnd();
+                    using var reader = new StreamReader(gzs);
+                    credentials = reader.ReadToEnd();
                 }
 
                 // Text with '=' is read as key=value pairs joined by '&'; otherwise the whole text
