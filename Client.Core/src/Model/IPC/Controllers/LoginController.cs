@@ -66,13 +66,11 @@ internal sealed class LoginController : IController
 
                     // A missing refresh_token leaves RefreshToken null.
                     data.TryGetValue("refresh_token", out var refresh);
-                    var completedEventArgs = new CompletedEventArgs(email) { Email = email, RefreshToken = refresh };
-                    Completed?.Invoke(this, completedEventArgs);
+                    Completed?.Invoke(this, new CompletedEventArgs(email) { Email = email, RefreshToken = refresh });
                 }
                 else
                 {
-                    var ce = new CompletedEventArgs(string.Empty) { RefreshToken = credentials };
-                    Completed?.Invoke(this, ce);
+                    Completed?.Invoke(this, new CompletedEventArgs(string.Empty) { RefreshToken = credentials });
                 }
 
                 return new MethodResponse(ResponseResult.SUCCESS, "");
