@@ -127,7 +127,7 @@ namespace Client.Core.Model.IPC.Pipes
 
                             // A null result from the controller means no reply is sent, and the
                             // client is simply disconnected.
-                            var message = this.controllerProvider.Execute(content.ToString());
+                            var message = this.controllerProvider.Execute(content);
 
                             try
                             {
