@@ -127,7 +127,7 @@ namespace Client.Core.ViewModel
                         // dropped and the original 401 is returned with no retry.
                         if (!tokenStorage.IsValidUserSignedIn)
                         {
-                            logger.LogCritical($"{"client.refresh_token_failed"}.{response.StatusCode}.{response.Result}");
+                            logger.LogCritical($"client.refresh_token_failed.{response.StatusCode}.{response.Result}");
                             tokenStorage.LogOut();
                             return response;
                         }
@@ -143,7 +143,7 @@ namespace Client.Core.ViewModel
                         }
                         else if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                         {
-                            logger.LogCritical($"{"client.access_token.authentication_failed"}.{response.StatusCode}.{response.Result}");
+                            logger.LogCritical($"client.access_token.authentication_failed.{response.StatusCode}.{response.Result}");
                             tokenStorage.LogOut();
                         }
                         break;
