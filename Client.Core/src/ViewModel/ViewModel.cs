@@ -113,7 +113,7 @@ namespace Client.Core.ViewModel
             // HTTP status is only examined when the socket layer reports success. Any socket
             // failure raises InternetProblemOccured and returns the response without touching the
             // session.
-            if ((System.Net.Sockets.SocketError)response.SocketCode == SocketError.Success)
+            if (response.SocketCode == SocketError.Success)
             {
                 switch (response.StatusCode)
                 {
@@ -127,7 +127,7 @@ namespace Client.Core.ViewModel
                         // dropped and the original 401 is returned with no retry.
                         if (!tokenStorage.IsValidUserSignedIn)
                         {
-                            logger.LogCritical($"{"client.refresh_token_failed"}.{response.StatusCode}.{response.Result}");
+                            logger.LogCritical($"client.refresh_token_failed.{response.StatusCode}.{response.Result}");
                             tokenStorage.LogOut();
                             return response;
                         }
@@ -137,13 +137,13 @@ namespace Client.Core.ViewModel
                         // A second 401, or a 403 after the refresh, ends the session. A socket
                         // failure of the retry is raised as for the first attempt. Any other
                         // status from the retry is returned as-is.
-                        if ((System.Net.Sockets.SocketError)response.SocketCode != SocketError.Success)
+                        if (response.SocketCode != SocketError.Success)
                         {
                             InternetProblemOccured?.Invoke(null, new SocketErrorEventArgs(response.SocketCode));
                         }
                         else if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                         {
-                            logger.LogCritical($"{"client.access_token.authentication_failed"}.{response.StatusCode}.{response.Result}");
+                            logger.LogCritical($"client.access_token.authentication_failed.{response.StatusCode}.{response.Result}");
                             tokenStorage.LogOut();
                         }
                         break;
